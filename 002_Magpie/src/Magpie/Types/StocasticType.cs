@@ -1,0 +1,7 @@
+namespace Magpie.Types
+{
+    public enum StocasticType
+    {
+        Bernouli, Gaussian
+    }
+}
