@@ -42,8 +42,8 @@ namespace ZalraRia.Magpie.Conversion
             switch (source)
             {
                 case ImportSource.SwiftPickup: return "user.swiftpickup.cfg";
-                case ImportSource.FloatingItems: return "com.examplemodder.valheim.floatingitems.cfg";
-                case ImportSource.LegacyFloatingItems: return "com.othermodder.valheim.floatingitems.cfg";
+                case ImportSource.FloatingItems: return StepAside.ModuleStepAside.FloatingItemsGuid + ".cfg";
+                case ImportSource.LegacyFloatingItems: return StepAside.ModuleStepAside.LegacyFloatingItemsGuid + ".cfg";
                 default: throw new ArgumentOutOfRangeException(nameof(source));
             }
         }
@@ -53,8 +53,8 @@ namespace ZalraRia.Magpie.Conversion
             switch (source)
             {
                 case ImportSource.SwiftPickup: return "user.swiftpickup";
-                case ImportSource.FloatingItems: return "com.examplemodder.valheim.floatingitems";
-                case ImportSource.LegacyFloatingItems: return "com.othermodder.valheim.floatingitems";
+                case ImportSource.FloatingItems: return StepAside.ModuleStepAside.FloatingItemsGuid;
+                case ImportSource.LegacyFloatingItems: return StepAside.ModuleStepAside.LegacyFloatingItemsGuid;
                 default: throw new ArgumentOutOfRangeException(nameof(source));
             }
         }

@@ -20,7 +20,7 @@ namespace ZalraRia.Magpie.Loot
             {
                 case LootSource.Creature:
                 case LootSource.Destructible:
-                case LootSource.RockOrTree:
+                case LootSource.Gathering:
                 case LootSource.Pickable:
                 case LootSource.Spawner:
                     return true;
@@ -35,7 +35,7 @@ namespace ZalraRia.Magpie.Loot
             {
                 case LootSource.Creature: return LootSources.Creatures;
                 case LootSource.Destructible:
-                case LootSource.RockOrTree: return LootSources.Destructibles;
+                case LootSource.Gathering: return LootSources.Destructibles;
                 case LootSource.Pickable: return LootSources.Pickables;
                 case LootSource.Spawner: return LootSources.Spawners;
                 default: return LootSources.None;

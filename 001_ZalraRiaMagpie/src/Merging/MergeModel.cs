@@ -67,7 +67,7 @@ public static class MergeBarrier
 {
     public static BarrierState Decide(MergeRole role) => role switch
     {
-        MergeRole.SinglePlayer or MergeRole.Server => BarrierState.Pass,
+        MergeRole.SoloWorld or MergeRole.ServerPeer => BarrierState.Pass,
         _ => BarrierState.Unavailable,
     };
 

@@ -1,0 +1,8 @@
+namespace ZalraRia.Magpie.Conversion;
+
+public enum ImportSource
+{
+    SwiftPickup,
+    FloatingItems,
+    LegacyFloatingItems,
+}
