@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
+using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.StepAside;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Runtime.Settings;

@@ -174,7 +174,7 @@ namespace ZalraRia.Magpie.Runtime
             ClearStartOwner();
             settings?.Shutdown();
             settings = null;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             harmony = null;
             MagpiePickup.Reset();
             Pickup.PickupEngine.Reset();

@@ -5,7 +5,7 @@
  * together with the set of loot modules currently switched on, so turning those modules off
  * changes what save and load produce.
  */
-using Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.Loot;
 using ZalraRia.Magpie.Runtime.Settings;
@@ -19,7 +19,7 @@ namespace ZalraRia.Magpie.Runtime.Loot
     {
         private const string CheatedKey = "magpie.cheated";
         private const MagpieModule LootModules =
-            MagpieModule.AutoPickup | MagpieModule.StackSize | MagpieModule.LootMultiplier;
+            Magpie.Items.CheatedMark.Modules;
 
         /// <summary>
         /// Builds the mask from the step-aside module list, keeping only the auto-pickup,

@@ -7,7 +7,7 @@
  * entry point adjusts creature loot amounts passed in from outside when the mark path would not
  * apply.
  */
-using Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.Loot;
 using ZalraRia.Magpie.Runtime.Settings;
@@ -47,7 +47,7 @@ namespace ZalraRia.Magpie.Runtime.Loot
         public static void MarkIfLoot(ItemDrop item)
         {
             var source = Current;
-            if (source == LootSource.None || !MagpieRuntime.ModuleOn(MagpieModule.LootMultiplier))
+            if (source == LootSource.None || !MagpieRuntime.ModuleOn(MagpieModule.Loot))
                 return;
 
             var config = MagpieRuntime.Settings;
@@ -169,12 +169,12 @@ namespace ZalraRia.Magpie.Runtime.Loot
         internal static int MultiplyExternalCreatureLoot(object opaque, int amount)
         {
             if (amount <= 0 || opaque is not ItemDrop.ItemData data || data.m_shared == null
-                || !MagpieRuntime.ModuleOn(MagpieModule.LootMultiplier))
+                || !MagpieRuntime.ModuleOn(MagpieModule.Loot))
                 return amount;
 
             var config = MagpieRuntime.Settings;
             if (config == null || ((int)config.Get<LootSources>(MagpieSettings.LootSources)
-                    & (int)LootSources.Creature) == 0)
+                    & (int)LootSources.Creatures) == 0)
                 return amount;
             if (data.m_shared.m_maxStackSize <= 1)
                 return amount;
@@ -198,7 +198,7 @@ namespace ZalraRia.Magpie.Runtime.Loot
             try
             {
                 // Pickups by any humanoid other than the local player are ignored.
-                if (__instance == null || __instance != Player.m_localPlayer || go == null || !MagpieRuntime.ModuleOn(MagpieModule.LootMultiplier))
+                if (__instance == null || __instance != Player.m_localPlayer || go == null || !MagpieRuntime.ModuleOn(MagpieModule.Loot))
                     return;
 
                 var drop = go.GetComponent<ItemDrop>();

@@ -3,8 +3,7 @@
  * when that plugin is not ready, the capability at version 1.0 is not registered, the value is NaN
  * or infinite, or anything throws.
  */
-using Crucible;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using System;
 
 namespace ZalraRia.Magpie.Runtime.Loot
@@ -19,7 +18,7 @@ namespace ZalraRia.Magpie.Runtime.Loot
             // Wildblood carries its own multiplier; Magpie must not compound it.
             try
             {
-                if (!Meadworks.Crucible.Plugin.IsReady || !Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<Func<float>>(Capability, Version, out var read))
+                if (!Cyribex.Crucible.Plugin.IsReady || !Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<Func<float>>(Capability, Version, out var read))
                     return 1f;
                 var value = read();
                 return float.IsNaN(value) || float.IsInfinity(value) ? 1f : value;

@@ -265,7 +265,7 @@ namespace ZalraRia.Magpie.Runtime.Merge
                 bool areaReady = ZNetScene.instance.IsAreaReady(position);
                 switch (MergeReconcile.Decide(intent, world, areaReady, Observe(intent, position, radius)))
                 {
-                    case ReconcileAction.RollBack:
+                    case ReconcileAction.RollBackTarget:
                         item.m_itemData.m_stack = MergeReconcile.StackAfterRollback(item.m_itemData.m_stack, intent.Moved, intent.PreMergeStack);
                         zdo.Set("magpie.merge_in", "");
 
@@ -274,7 +274,7 @@ namespace ZalraRia.Magpie.Runtime.Merge
                         ++RolledBack;
                         MagpieRuntime.Log?.Verbose($"Merge rolled back: {intent.Moved} removed from the target (nonce {intent.Nonce}).");
                         break;
-                    case ReconcileAction.RetireSource:
+                    case ReconcileAction.FinishDestroy:
                         // The named source is destroyed only where a scan finds
                         // it and this peer owns it.
                         ItemDrop source = FindSource(intent, position, radius);
@@ -309,7 +309,7 @@ namespace ZalraRia.Magpie.Runtime.Merge
             }
 
             string outgoing = source.m_nview.GetZDO().GetString("magpie.merge_out", "");
-            return MergeIntent.HasNonce(outgoing, intent.Nonce) ? SourceObservation.PresentOwned : SourceObservation.PresentUnowned;
+            return MergeIntent.HasNonce(outgoing, intent.Nonce) ? SourceObservation.FoundWithNonce : SourceObservation.FoundWithoutNonce;
         }
 
         private static ItemDrop FindSource(MergeIntent intent, Vector3 near, float radius)

@@ -125,7 +125,7 @@ namespace ZalraRia.Magpie.Runtime.Pickup
             }
 
             string name = item.m_shared?.m_name ?? "";
-            Messages.Add(name, amount, Time.time, item);
+            Messages.Add(name, amount, Time.time, item, true);
             return false;
         }
 
@@ -147,7 +147,7 @@ namespace ZalraRia.Magpie.Runtime.Pickup
                     continue;
                 }
 
-                if (PickupRules.Decide(Facts(player, item, ignore, true)) != PickupAction.Ignore)
+                if (PickupRules.Decide(Facts(player, item, ignore, true)) != PickupAction.Skip)
                 {
                     Items.Add(new Tracked { Item = item, Dummy = dummy });
                 }
@@ -163,12 +163,12 @@ namespace ZalraRia.Magpie.Runtime.Pickup
             // so the decision is re-evaluated rather than frozen at scan time.
             switch (PickupRules.Decide(Facts(player, item, settings.List(MagpieSettings.IgnoreItems), true)))
             {
-                case PickupAction.Ignore:
+                case PickupAction.Skip:
                     return false;
-                case PickupAction.Retarget:
+                case PickupAction.RequestOwnership:
                     item.RequestOwn();
                     return true;
-                case PickupAction.Wait:
+                case PickupAction.Hold:
                     return true;
             }
 
@@ -181,9 +181,9 @@ namespace ZalraRia.Magpie.Runtime.Pickup
             MagnetStep step = Magpie.Pickup.Magnet.Step(Vector3.Distance(item.transform.position, center), radius, speed, dt);
             switch (step.Action)
             {
-                case MagnetAction.Idle:
+                case MagnetAction.Outside:
                     return false;
-                case MagnetAction.Collect:
+                case MagnetAction.Take:
                     // Once the scheduler refuses a take, the item stays
                     // tracked for a later pass.
                     if (!Scheduler.TryTake(Time.frameCount))
@@ -216,7 +216,7 @@ namespace ZalraRia.Magpie.Runtime.Pickup
 
         internal static bool Wanted(Player player, ItemDrop item)
         {
-            return item != null && item.m_itemData is not null && PickupRules.Decide(Facts(player, item, MagpieRuntime.Settings.List(MagpieSettings.IgnoreItems), true)) != PickupAction.Ignore;
+            return item != null && item.m_itemData is not null && PickupRules.Decide(Facts(player, item, MagpieRuntime.Settings.List(MagpieSettings.IgnoreItems), true)) != PickupAction.Skip;
         }
 
         internal static bool TryTakeExternal(Player player, ItemDrop item, Func<bool> current)
@@ -228,7 +228,7 @@ namespace ZalraRia.Magpie.Runtime.Pickup
 
             MagpieConfig settings = MagpieRuntime.Settings;
             PickupFacts facts = Facts(player, item, settings.List(MagpieSettings.IgnoreItems), true);
-            if (PickupRules.Decide(facts) != PickupAction.Collect)
+            if (PickupRules.Decide(facts) != PickupAction.Pull)
             {
                 return false;
             }

@@ -67,6 +67,7 @@ namespace ZalraRia.Magpie.Runtime.Settings
 
         internal ConfigEntryBase Entry(SettingSpec spec) { return entries[spec]; }
 
+        public T Get<T>(SettingSpec<T> spec) => Get<T>((SettingSpec)spec);
         public T Get<T>(SettingSpec spec)
         {
             ConfigEntry<T> entry = Entry<T>(spec);

@@ -5,7 +5,7 @@
  * registered through Track from updating while the module is off or the item is excluded, and
  * leaves other floats alone.
  */
-using Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.StepAside;
 using HarmonyLib;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace ZalraRia.Magpie.Runtime.Adopted.FloatingItems
         }
 
         internal static bool Allows(GameObject item) =>
-            MagpieRuntime.ModuleOn(MagpieModule.FloatingItems)
+            MagpieRuntime.ModuleOn(MagpieModule.Float)
             && !MagpieRuntime.Settings.List(Config.MagpieSettings.ExcludedItems).Contains(Utils.GetPrefabName(item));
 
         private static bool seen;
@@ -44,7 +44,7 @@ namespace ZalraRia.Magpie.Runtime.Adopted.FloatingItems
             if (MagpieRuntime.Settings == null)
                 return;
 
-            var on = MagpieRuntime.ModuleOn(MagpieModule.FloatingItems);
+            var on = MagpieRuntime.ModuleOn(MagpieModule.Float);
             var excluded = MagpieRuntime.Settings.Get<string>(Config.MagpieSettings.ExcludedItems);
             if (seen && on == lastOn && excluded == lastExcluded)
                 return;

@@ -2,7 +2,7 @@
  * Adds buoyancy to each item drop as it wakes, unless the floating module is off or the drop's
  * prefab name is in the excluded list; a failure is logged and the item loads without floating.
  */
-using Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.Runtime.Settings;
 using ZalraRia.Magpie.StepAside;
@@ -24,7 +24,7 @@ namespace ZalraRia.Magpie.Runtime.Adopted.FloatingItems
         {
             try
             {
-                if (!MagpieRuntime.ModuleOn(MagpieModule.FloatingItems))
+                if (!MagpieRuntime.ModuleOn(MagpieModule.Float))
                     return;
 
                 var go = __instance.gameObject;
