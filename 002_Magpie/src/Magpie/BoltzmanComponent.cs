@@ -33,7 +33,7 @@ namespace Magpie
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
             pManager.Register_DoubleParam("Input Dimensions", "D", "New  dimensions of initial given features",GH_ParamAccess.tree );
         }
 

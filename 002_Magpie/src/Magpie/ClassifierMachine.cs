@@ -20,6 +20,12 @@ namespace Magpie
             this.TableOfLables = labels;
             FitOutDomain(TableOfLables.Length);
         }
+        public ClassifierMachine(int inputCount, int hidden, string[] labels, TuningData t) :
+            base(new ActivationNetwork(t.Flag ? new BipolarSigmoidFunction(t.Alpha) : new SigmoidFunction(t.Alpha), inputCount, hidden, labels.Length), t)
+        {
+            this.TableOfLables = labels;
+            FitOutDomain(TableOfLables.Length);
+        }
         #endregion
 
         #region Interface Settings

@@ -5,8 +5,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Magpie.AbstractMachines;
-using Magpie.Attributes;
-using Magpie.Components.AutoMachines;
 using Magpie.GH;
 using Magpie.Machine;
 using Magpie.Types;
@@ -18,6 +16,20 @@ namespace Magpie
     public abstract class MagPie_Component : GH_Component 
     {
         public MagPie_Component(string name, string nickname, string desc) : base(name, nickname, desc, "Maths", "MagpieMachines") { }
+        public MagPie_Component(string name, string desc) : this(name, name, desc) { }
+
+        public static System.Drawing.Bitmap CreateIcon(string text, System.Drawing.Color color, System.Drawing.Brush brush)
+        {
+            var icon = new System.Drawing.Bitmap(24, 24);
+            using (var g = System.Drawing.Graphics.FromImage(icon))
+            using (var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 11f, System.Drawing.FontStyle.Bold))
+            using (var fore = new System.Drawing.SolidBrush(color))
+            {
+                g.FillEllipse(brush, 1, 1, 22, 22);
+                g.DrawString(text, font, fore, new System.Drawing.RectangleF(0, 0, 24, 24), new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center });
+            }
+            return icon;
+        }
     }
     public class ExteraTrainer : MagPie_Component
     {
@@ -28,7 +40,7 @@ namespace Magpie
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Machine());
+            pManager.AddParameter(new GH.Param_Machine());
             pManager.AddNumberParameter("Input", "X", "Input Data to train (X)", GH_ParamAccess.tree);
             pManager.AddNumberParameter("Output", "Y", "Output Data to train (Y)", GH_ParamAccess.tree);
             pManager.AddIntegerParameter("Epoch", "E", "(Optional) The number of epochs to train", GH_ParamAccess.item, 300);
@@ -40,7 +52,7 @@ namespace Magpie
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)

@@ -51,7 +51,7 @@ namespace Magpie
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
         }
 
 

@@ -66,7 +66,7 @@ namespace Magpie
             return outMachine;
         }
 
-        public void Teach(int iteration, double[][] X, double[][] Y)
+        public override void Teach(int iteration, double[][] X, double[][] Y)
         {
             X = NormalizeIn(X); Y = ExpandOut(Y);
             for (int i = 0; i < iteration; i++)

@@ -14,6 +14,7 @@ using Accord.Neuro.ActivationFunctions;
 using Accord.Neuro.Learning;
 using Accord.Neuro.Networks;
 using Accord.Math.Optimization.Losses;
+using Magpie.Types;
 
 namespace Magpie
 {
@@ -21,30 +22,6 @@ namespace Magpie
     {
         Vanila,
         Gaussian
-    }
-    public enum ActivationType
-    {
-        Sigmoid,
-        BiSigmoid,
-        ReLu,
-        Bernouli,
-        Gaussian,
-        Identity,
-        Linear,
-        Threshold
-    }
-    public enum LearnerType
-    {
-        Levenberg_Marquardt,
-        Back_Propagation,
-        Delta_Rule,
-        Resilient_Backpropagation,
-        Evolutionary
-    }
-    public enum StocasticType
-    {
-        Bernoulli,
-        Gaussian,
     }
 
     public static class Neurals
@@ -94,7 +71,7 @@ namespace Magpie
         {
             switch (a)
             {
-                case StocasticType.Bernoulli:
+                case StocasticType.Bernouli:
                     return new Accord.Neuro.ActivationFunctions.BernoulliFunction(alpha);
                 default:
                     return new Accord.Neuro.ActivationFunctions.GaussianFunction(alpha);
@@ -333,45 +310,6 @@ namespace Magpie
             output = Compute(data);
             Accord.Math.Matrix.Max(output, out var id);
             return id;
-        }
-    }
-
-    namespace Machine
-    {
-        class DeepBliefMachine : MagpieNeuralMachine<DeepBeliefNetwork, DeepBeliefNetworkLearning>
-        {
-            public DeepBliefMachine(double[][] inputs, int[] hiddens, MachineAdjustment ma, StocasticType sf)
-            {
-                Accord.Math.Random.Generator.Seed = ma.seed;
-                InputSize = inputs[0].Length;
-                Machine = new DeepBeliefNetwork(InputSize, hiddens);
-                new Accord.Neuro.GaussianWeights(Machine, 0.1).Randomize();
-                Machine.UpdateVisibleWeights();
-                FitInDomain(inputs);
-                Teacher = new DeepBeliefNetworkLearning(Machine)
-                {
-                    Algorithm = (h, v, i) => new ContrastiveDivergenceLearning(h, v)
-                    {
-                        LearningRate = ma.learningRate,
-                        Momentum = ma.momentum,
-                        Decay = ma.decay
-                    },
-                    LayerIndex = 0
-                };
-                Teach(ma.Iteration, inputs, default);
-            }
-            public override string Model => $"Deep-Belief {string.Join("|", Machine.Layers.Select(i => i.InputsCount))}|{Machine.OutputCount} Machine ";
-
-            protected override double Teach(double[][] X, double[][] Y)
-            {
-                return Teacher.RunEpoch(X);
-            }
-            public override double[] Compute(double[] data)
-            {
-                if (data.Length != InputSize)
-                    return Machine.GenerateInput(data);
-                return Machine.GenerateOutput(data);
-            }
         }
     }
 }

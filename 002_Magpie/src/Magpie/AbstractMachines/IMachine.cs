@@ -30,6 +30,8 @@ namespace Magpie.AbstractMachines
         double[] SerializeOutDomains();
         void SetDomains(double[] inputDomains, double[] outputDomains);
         int Iteration { get; }
+        void Teach(int iteration, double[][] X, double[][] Y);
+        void Teach(double threshold, double[][] X, double[][] Y);
 
         void SetProcess(int iter, double loss);
     }

@@ -35,6 +35,17 @@ namespace Magpie.AbstractMachines
 
         public int Iteration { get; protected set; }
 
+        public abstract void Teach(int iteration, double[][] X, double[][] Y);
+
+        /// <summary>
+        /// Trains one epoch at a time until the loss reaches the threshold, for at most 100000 epochs.
+        /// </summary>
+        public void Teach(double threshold, double[][] X, double[][] Y)
+        {
+            for (var overflow = 0; Loss > threshold && overflow < 100000; overflow++)
+                Teach(1, X, Y);
+        }
+
         public void SetProcess(int iter, double loss)
         {
             Iteration = iter;
@@ -154,6 +165,8 @@ namespace Magpie.AbstractMachines
         /// Fits input domains to this data before training, so later Teach calls reuse the same
         /// scaling.
         /// </summary>
+        public override void Teach(int iteration, double[][] X, double[][] Y) => Teach(iteration, X);
+
         protected void TeachInitial(int iteration, double[][] X)
         {
             FitInDomain(X);

@@ -12,7 +12,7 @@ namespace Magpie.Components
           : base("Neural Classification Machine", "Classification Machine")
         {
         }
-        protected override System.Drawing.Bitmap Icon => Properties.Resources.classifier;
+        protected override System.Drawing.Bitmap Icon => Properties.Resources.Classifier;
 
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
@@ -36,7 +36,7 @@ namespace Magpie.Components
             System.Collections.Generic.List<int> labels = new System.Collections.Generic.List<int>();
 
             DA.GetDataTree<GH_Number>(0, out iTree);
-            var inputs = GetArray(iTree);
+            var inputs = ExteraTrainer.GetArray(iTree);
             DA.GetDataList(1, labels);
             var hiddenNeurons = 5;
             DA.GetData(2, ref hiddenNeurons);

@@ -36,7 +36,7 @@ public class ClassificationComponent : NeuralComponents<ClassifierMachine>
 
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
     {
-        pManager.RegisterParam(new Param_Machine());
+        pManager.RegisterParam(new GH.Param_Machine());
         pManager.Register_StringParam("Table", "T", "Table of Labels", GH_ParamAccess.list);
     }
 

@@ -18,7 +18,7 @@ public class Computer : MagComponent
 
     protected override void RegisterInputParams(GH_InputParamManager pManager)
     {
-        pManager.AddParameter(new Param_Machine());
+        pManager.AddParameter(new GH.Param_Machine());
         pManager.AddNumberParameter("Input", "I", "Input Data to compute values from", GH_ParamAccess.list);
     }
 

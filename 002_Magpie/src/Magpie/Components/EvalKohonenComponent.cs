@@ -15,7 +15,7 @@ namespace Magpie.Components
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Machine());
+            pManager.AddParameter(new GH.Param_Machine());
             pManager.AddPointParameter("Coordinate", "P", "The coordinate on Kohonen map to evaluate", GH_ParamAccess.item);
             pManager.AddIntegerParameter("Neighbors", "N", "The number of neighbors for evaluate data from", GH_ParamAccess.item, 4);
         }

@@ -38,7 +38,7 @@ public class KohonenComponent : NeuralComponents<DistanceMachine>
 
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
     {
-        pManager.RegisterParam(new Param_Machine());
+        pManager.RegisterParam(new GH.Param_Machine());
         pManager.Register_DoubleParam("Neurons", "N", "Neurons Weights", GH_ParamAccess.tree);
         pManager.Register_IntegerParam("Winners", "W", "The GetWinner (Best Matched) neuron's index'", GH_ParamAccess.list);
         pManager.Register_VectorParam("Nodes", "V", "Translation Vectors of the neurons", GH_ParamAccess.tree);

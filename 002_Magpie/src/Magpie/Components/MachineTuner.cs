@@ -22,7 +22,7 @@ namespace Magpie.Components
             new paramsData(ParamType.BOOL, "BiPolarity"), new paramsData(ParamType.NUM, "Adjustment")  } },
             { TuningType.SOM, new paramsData[]{new paramsData(ParamType.NUM, "Radius")  } },
             { TuningType.Contrastive_Divergence, new paramsData[]{new paramsData(ParamType.NUM, "Alpha"), new paramsData(ParamType.NUM, "Momentum"), new paramsData(ParamType.NUM, "Decay")  } },
-            { TuningType.Levenberg_Marquardt, new paramsData[]{new paramsData(ParamType.NUM, "Alpha"), new paramsData(ParamType.NUM, "Adjustment"), new paramsData(ParamType.BOOL, "Jacobian"), new paramsData(ParamType.NUM, "α"), new paramsData(ParamType.NUM, "β")  } },
+            { TuningType.Levenberg_Marquardt, new paramsData[]{new paramsData(ParamType.NUM, "Alpha"), new paramsData(ParamType.NUM, "Adjustment"), new paramsData(ParamType.BOOL, "Jacobean"), new paramsData(ParamType.NUM, "α"), new paramsData(ParamType.NUM, "β")  } },
             { TuningType.BackPropagation, new paramsData[]{new paramsData(ParamType.NUM, "Alpha"), new paramsData(ParamType.NUM, "Momentum")  } },
             { TuningType.Delta_Rule, new paramsData[]{new paramsData(ParamType.NUM, "Alpha")  } },
             { TuningType.Resilient_BackPropagation, new paramsData[]{new paramsData(ParamType.NUM, "Alpha")  } },
@@ -113,7 +113,7 @@ namespace Magpie.Components
         {
             writer.SetInt32("model", (int)_model);
             var commonParam = Params.Input.Skip(3).ToList();
-            writer.SetString("names", commonParam.Select(i => $"{GetParamType(i)}:{i.Name}").MakeString());
+            writer.SetString("names", commonParam.Select(i => $"{GetParamType(i)}:{i.Name}").ToStringChain());
 
                         return base.Write(writer);
         }
@@ -145,7 +145,7 @@ namespace Magpie.Components
                 Params.RegisterInputParam(k);
                 return k;
             }).ToList();
-            Message = notInCommonParam.Select(i => i.Name).MakeString();
+            Message = notInCommonParam.Select(i => i.Name).ToStringChain();
             Params.RepairParamAssociations();
             Attributes.ExpireLayout();
             Attributes.PerformLayout();
@@ -198,7 +198,7 @@ namespace Magpie.Components
                     if (!DA.GetData("α", ref momentum)) { momentum = 0; }
                     if (!DA.GetData("β", ref decay)) { decay = 1; }
                     if (!DA.GetData("Adjustment", ref f1)) { f1 = 0.1; }
-                    if (!DA.GetData("Jacobian", ref jn)) { jn = true; }
+                    if (!DA.GetData("Jacobean", ref jn)) { jn = true; }
                     break;
                 case TuningType.Evolutionary:
                     if (!DA.GetData("Iteration", ref iter)) { iter = 1000; }

@@ -38,8 +38,6 @@ namespace Magpie.Components
 
         protected override System.Drawing.Bitmap Icon => Resources.adjustment;
 
-        public override GH_Exposure Exposure => GH_Exposure.tertiary;
-
         public override Guid ComponentGuid => new Guid("77CE132D-9687-457E-9226-104D5907303F");
 
         public TuningMODEL Model

@@ -122,6 +122,7 @@ namespace Magpie.Components
             return output;
         }
         public static string[] GetNames<T>() => Enum.GetNames(typeof(T)).Select(i => i.Replace("_", " ")).ToArray();
+        public static string[] GetNames<T>(this T a) where T : Enum => GetNames<T>();
         public static void Fill(this Grasshopper.Kernel.Parameters.Param_Integer a, string[] names) { for (int i = 0; i < names.Length; i++) a.AddNamedValue(names[i], i); }
 
         public static int MaxIndex(this IEnumerable<double> a) => a.Select((v, i) => new { value = v, index = i }).Aggregate((max, next) => next.value > max.value ? next : max).index;

@@ -70,7 +70,7 @@ namespace Magpie.Components
             this.TYPE = TuningType.NAN;
             this.ALPHA = false;
         }
-        public TuningMODEL(TuningType  type, bool  alpha)
+        public TuningMODEL(TuningType  type, bool  alpha = true)
         {
             this.TYPE = type;
             this.ALPHA = alpha;

@@ -6,7 +6,6 @@ using Accord.Math;
 using Grasshopper.Kernel.Geometry;
 using Magpie.AbstractMachines;
 using Magpie.Kernel;
-using static Magpie.Params.Param;
 using static Magpie.Components.MagPieExtensions;
 
 namespace Magpie.Machine
@@ -86,7 +85,7 @@ namespace Magpie.Machine
             }
             else if(size == InputSize)
             {
-                Compute = x => FitVerse(Kernel.Compute(NormalizeIn(x)));
+                Compute = x => Kernel.Compute(NormalizeIn(x)).FitVerse();
                 _methodname = $"[SOM] {Kernel.InputsCount} → Probabilities";
             }
             else
@@ -107,15 +106,17 @@ namespace Magpie.Machine
             return pl2.CreateTree(0.1, true, 20);
         }
 
-        public double[] Evaluate(double x, double y, int N)
+        public double[] Evaluate(double x, double y, int N) => Evaluate(x, y, N, out _);
+
+        public double[] Evaluate(double x, double y, int N, out double[] dist)
         { 
             var proximity = new Node2Proximity(new Node2(x, y), 0, N);
             Tree.SolveProximity(proximity);
-            var dist = proximity.DistanceList.Fit().
+            dist = proximity.DistanceList.Fit().
                 Select(d => d == 0 ? int.MaxValue : 1 / (d * d)).
                 Fit();
             var centers = proximity.IndexList.Select(i => Weights[i]).ToArray();
-            return ExpandIn(centers.WeightedAverage(dist));
+            return ExpandIn(centers.WeightedAverage(dist, false));
         }
 
         public double[] ComputeDistances(double[] i)

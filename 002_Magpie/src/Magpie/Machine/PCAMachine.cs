@@ -5,7 +5,6 @@ using Magpie.AbstractMachines;
 using Magpie.Components;
 using System;
 using System.Linq;
-using static Magpie.Params.Param;
 
 namespace Magpie.Machine
 {

@@ -7,7 +7,6 @@ using Magpie.Kernel;
 using Grasshopper.Kernel.Types;
 using System.Linq;
 using Grasshopper.Kernel.Data;
-using Magpie.Approach;
 using Rhino.Geometry;
 using Grasshopper.Kernel.Parameters;
 using GH = Magpie.GH;

@@ -67,7 +67,7 @@ namespace Magpie.Components.Machines
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
             pManager.Register_IntegerParam("ClusterNumber", "I", "Resultant prediction", GH_ParamAccess.list);
             pManager.Register_DoubleParam("Scores", "S", "Scores (Probabilities) is the probability of belonging to each cluster per each input item.");
             pManager.Register_DoubleParam("Mean", "M", "The centroids of the clusters.", GH_ParamAccess.tree);

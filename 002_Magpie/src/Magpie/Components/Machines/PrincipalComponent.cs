@@ -63,7 +63,7 @@ namespace Magpie.Components.Machines
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
             pManager.Register_DoubleParam("Result Vectors", "R",
                 "The result of the applying the transformation (Computing Process of the Kernel) to given vectors (InputData)", GH_ParamAccess.tree);
             pManager.Register_DoubleParam("Mean", "M", "The vectors of Start and End of the Axises");

@@ -52,7 +52,7 @@ namespace Magpie.Components.Machines
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.RegisterParam(new Param_Machine());
+            pManager.RegisterParam(new GH.Param_Machine());
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)

@@ -14,7 +14,7 @@ namespace Magpie.Components.Tools
         protected override System.Drawing.Bitmap Icon => Magpie.Properties.Resources.computer;
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Machine());
+            pManager.AddParameter(new GH.Param_Machine());
             pManager.AddNumberParameter("Input", "I", "Input Data to compute values from", GH_ParamAccess.list);
         }
 

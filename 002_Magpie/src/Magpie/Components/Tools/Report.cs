@@ -17,7 +17,7 @@ namespace Magpie.Components.Tools
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Machine());
+            pManager.AddParameter(new GH.Param_Machine());
         }
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
