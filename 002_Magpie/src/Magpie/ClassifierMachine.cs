@@ -30,7 +30,7 @@ namespace Magpie
 
         #region Interface Settings
         public override string Description => $"Classifier [{TableOfLables.Length}]   {InputSize}|{Hiddens}";
-        public int Hiddens => Kernel.Layers[0].InputsCount;
+        public int Hiddens => Kernel.Layers[0].Neurons.Length;
 
         public string[] TableOfLables { get; }
 

@@ -42,7 +42,8 @@ namespace Magpie
         public VanillaMachine(byte[] matrix, TuningType teacher)
         {
             Kernel = (ActivationNetwork)Network.Load(new MemoryStream(matrix));
-            Compute = (double[] i) => Kernel.Compute(NormalizeIn(i));
+            Compute = (double[] i) => ExpandOut(Kernel.Compute(NormalizeIn(i)));
+            TuningModel = teacher;
             switch (teacher)
             {
                 case TuningType.BackPropagation: Teacher = new BackPropagationLearning(Kernel); break;
@@ -60,6 +61,7 @@ namespace Magpie
         {
             int[] layerCount = hiddens.Concat(new int[] { output[0].Length }).ToArray();
             var outMachine = new VanillaMachine(new ActivationNetwork(Utilities.GetActivationFunction(t.Alpha, af), input[0].Length, layerCount), t);
+            outMachine.ACTIVATION = af;
             outMachine.FitInDomain(input);
             outMachine.FitOutDomain(output);
             outMachine.Teach(t.Iteration, input, output);

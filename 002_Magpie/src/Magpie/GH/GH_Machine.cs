@@ -109,8 +109,8 @@ public class GH_Machine : GH_Goo<IMachine>
         writer.SetByteArray("matrix", Value.SerializeMachine());
 
         // The meaning of "A" and "R" depends on the model. For Vanilla, A is the tuning type; for
-        // Classifier, the label count; for Kohonen, A is the column count and R the radius.
-        // Boltzmann leaves both at zero.
+        // Classifier, the label count; for Kohonen, A is the column count, negative for an elastic
+        // net, and R the radius. Boltzmann leaves both at zero.
         var tuningA = 0; // external tuning number....
         var tuningR = 0.0; //external tuning fraction
 
@@ -138,7 +138,7 @@ public class GH_Machine : GH_Goo<IMachine>
                 case Kohonen:
                 {
                     var k = Value as Machine.DistanceMachine;
-                    tuningA = k.Cols;
+                    tuningA = k.IsElastic ? -k.Cols : k.Cols;
                     tuningR = k.CalculativeRadius;
                     break;
                 }

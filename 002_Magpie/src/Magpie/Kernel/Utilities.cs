@@ -127,8 +127,8 @@ public static class Utilities
         {
             Components.TuningType.Levenberg_Marquardt => new
                 LevenbergMarquardtLearning(n, t.Flag
-                    ? JacobianMethod.ByBackpropagation
-                    : JacobianMethod.ByFiniteDifferences)
+                    ? JacobianMethod.ByFiniteDifferences
+                    : JacobianMethod.ByBackpropagation)
                 {
                     Alpha = t.A,
                     Adjustment = t.C,

@@ -19,8 +19,8 @@ namespace Magpie.Machine
         {
             Kernel = Network.Load(mahinedata.ToStream()) as DistanceNetwork;
             Compute = x => Kernel.Compute(NormalizeIn(x));
-            Cols = col;
-            var row = Rows;
+            Cols = System.Math.Abs(col);
+            var row = col < 0 ? 0 : Rows;
             Teacher = row < 1
                 ? (IUnsupervisedLearning) new ElasticNetworkLearning(Kernel) { LearningRadius = radius }
                 : new SOMLearning(Kernel, col, row) { LearningRadius = radius };
@@ -29,11 +29,11 @@ namespace Magpie.Machine
 
         private DistanceMachine(int tensorSize, int cols, int rows, TuningData t, int itemcount)
         {
-            CalculativeRadius = rows == 1 ? 1 : System.Math.Sqrt(rows * cols * 0.5 / itemcount);
             var size = tensorSize;
             var isElastic = rows < 1;
             if (isElastic)
                 rows = 1;
+            CalculativeRadius = rows == 1 ? 1 : System.Math.Sqrt(rows * cols * 0.5 / itemcount);
             Cols = cols;
             Compute = x => Kernel.Compute(NormalizeIn(x));
             Accord.Math.Random.Generator.Seed = t.Seed;
@@ -47,6 +47,7 @@ namespace Magpie.Machine
         }
 
         public int Cols { get;}
+        public bool IsElastic => Teacher is ElasticNetworkLearning;
         public int Rows => Size / Cols;
         private Node2Tree Tree => _tree ?? (_tree = GetTree());
         public int Size => Kernel.Output.Length;
