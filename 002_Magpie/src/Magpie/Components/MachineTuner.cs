@@ -120,7 +120,7 @@ namespace Magpie.Components
         public override bool Read(GH_IReader reader)
         {
             _model = (TuningType)reader.GetInt32("model");
-            foreach (var comp in reader.GetString("names").Split('|'))
+            foreach (var comp in reader.GetString("names").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var pair = comp.Split(':');
                 if (!Enum.TryParse(pair[0], out ParamType result)) { return false; }

@@ -165,6 +165,7 @@ namespace Magpie.Components
                 case TuningType.Classifier:
                     if (!DA.GetData("Iteration", ref num)) num = 10;
                     DA.GetData("Seed", ref seed);
+                    DA.GetData("BiPolarity", ref jacob);
                     break;
                 case TuningType.SOM:
                     if (!DA.GetData("Iteration", ref num)) num = 2000;

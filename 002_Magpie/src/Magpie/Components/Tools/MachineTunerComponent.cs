@@ -197,6 +197,7 @@ namespace Magpie.Components.Tools
                 case TuningType.Classifier:
                     if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 10;
                     DA.GetData("Seed", ref seed);
+                    DA.GetData("BiPolarity", ref jacobean);
                     break;
                 case TuningType.SOM:
                     if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 2000;
