@@ -9,6 +9,7 @@
 //   install <guid>                          (setup) a plug-in BepInEx lists as installed
 //   crucible off                            (setup) Crucible is not ready when the mod starts
 //   mod <guid> [capability [value]]         (setup) another mod registers its product (and a Func<float> capability)
+//   client                                  (setup) the local player runs as a client of another peer's server
 //   player carry|slots|range <n>            (setup) the local player's max carry weight, inventory slots, pickup range
 //   set <Section>.<Key> = <value>           (setup) edits Magpie's .cfg as a player would; a running mod reloads it
 //   drop <prefab> <stack> <x> <y> <z> [cheated]   drops an item (prefabs: Wood, Stone, Resin, SwordIron)
