@@ -9,7 +9,6 @@
 //   install <guid>                          (setup) a plug-in BepInEx lists as installed
 //   crucible off                            (setup) Crucible is not ready when the mod starts
 //   mod <guid> [capability [value]]         (setup) another mod registers its product (and a Func<float> capability)
-//   client                                  (setup) the local player runs as a client of another peer's server
 //   player carry|slots|range <n>            (setup) the local player's max carry weight, inventory slots, pickup range
 //   set <Section>.<Key> = <value>           (setup) edits Magpie's .cfg as a player would; a running mod reloads it
 //   drop <prefab> <stack> <x> <y> <z> [cheated]   drops an item (prefabs: Wood, Stone, Resin, SwordIron)
@@ -22,6 +21,7 @@
 //   rejoin                                  the player joins the world again (a new session)
 //   stop                                    destroys the plug-in (OnDestroy)
 //   show inventory|drops|hud|effects|player|products|patches   (hud and effects are cleared once shown)
+// More commands are listed at the top of each *Commands.cs file beside this one.
 // To add a command, write a new file with `public static partial class Host` and a method
 // `[Command("name")] private static void Name(string args)` (args: the rest of the line); a name may be two words
 // ("show merges"); [Command("name", Setup = true)] keeps it from starting the mod. A `[Cleanup] private static void X()`
