@@ -26,25 +26,18 @@ namespace BepInEx
         public Version Version { get; }
     }
 
+    // Read by the chainloader for the load order; the host starts Crucible before Magpie by itself.
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
-            this.DependencyGUID = DependencyGUID;
-            MinimumVersion = new Version(MinimumDependencyVersion);
         }
-
-        public string DependencyGUID { get; }
-
-        public Version MinimumVersion { get; }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -58,9 +51,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            Info = new PluginInfo { Metadata = metadata };
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public PluginInfo Info { get; }
@@ -84,14 +77,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
         Debug = 32,
-        All = 63,
     }
 
     public class LogEventArgs : EventArgs
@@ -108,8 +97,6 @@ namespace BepInEx.Logging
         public LogLevel Level { get; }
 
         public ManualLogSource Source { get; }
-
-        public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
     }
 
     public interface ILogListener
@@ -137,10 +124,8 @@ namespace BepInEx.Logging
             foreach (ILogListener listener in Logger.Listeners.ToArray()) listener.LogEvent(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -32,26 +32,20 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
+        // The tags are for config managers; none reads them here.
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
 
         public abstract bool IsValid(object value);
@@ -61,7 +55,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
@@ -147,11 +141,10 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private bool loading;
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

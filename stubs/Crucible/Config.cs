@@ -12,22 +12,16 @@ namespace ZalraRia.Cyribex.Crucible
     {
         private readonly ConfigDefinition definition;
 
-        internal ConfigEntryMetadata(string productId, ConfigDefinition definition, ConfigScope scope, bool cheat, bool hidden)
+        internal ConfigEntryMetadata(string productId, ConfigDefinition definition, ConfigScope scope)
         {
             this.definition = definition;
             ProductId = productId;
             Scope = scope;
-            Cheat = cheat;
-            Hidden = hidden;
         }
 
         public string ProductId { get; }
 
         public ConfigScope Scope { get; }
-
-        public bool Cheat { get; }
-
-        public bool Hidden { get; }
 
         // An entry the admin locked is not allowed to change.
         public ConfigDecision Decision
@@ -57,13 +51,13 @@ namespace ZalraRia.Cyribex.Crucible
         private static readonly ConditionalWeakTable<ConfigEntryBase, ConfigEntryMetadata> metadata = new ConditionalWeakTable<ConfigEntryBase, ConfigEntryMetadata>();
 
         public static ConfigEntry<T> Bind<T>(ConfigFile file, string section, string key, T value, ConfigDescription description, ConfigScope scope) =>
-            Track(file.Bind(section, key, value, description), scope, false, false);
+            Track(file.Bind(section, key, value, description), scope);
 
         public static ConfigEntry<T> BindCheat<T>(ConfigFile file, string section, string key, T value, string description, AcceptableValueBase acceptableValues) =>
-            Track(file.Bind(section, key, value, new ConfigDescription(description, acceptableValues)), ConfigScope.Server, true, false);
+            Track(file.Bind(section, key, value, new ConfigDescription(description, acceptableValues)), ConfigScope.Server);
 
         public static ConfigEntry<string> BindHidden(ConfigFile file, string section, string key, string value, string description, ConfigScope scope) =>
-            Track(file.Bind(section, key, value, description), scope, false, true);
+            Track(file.Bind(section, key, value, description), scope);
 
         public static bool TryGetMetadata(ConfigEntryBase entry, out ConfigEntryMetadata result) => metadata.TryGetValue(entry, out result);
 
@@ -110,10 +104,10 @@ namespace ZalraRia.Cyribex.Crucible
             return new ConfigAmendResult(true);
         }
 
-        private static ConfigEntry<T> Track<T>(ConfigEntry<T> entry, ConfigScope scope, bool cheat, bool hidden)
+        private static ConfigEntry<T> Track<T>(ConfigEntry<T> entry, ConfigScope scope)
         {
             metadata.Remove(entry);
-            metadata.Add(entry, new ConfigEntryMetadata(Path.GetFileNameWithoutExtension(entry.ConfigFile.ConfigFilePath), entry.Definition, scope, cheat, hidden));
+            metadata.Add(entry, new ConfigEntryMetadata(Path.GetFileNameWithoutExtension(entry.ConfigFile.ConfigFilePath), entry.Definition, scope));
             return entry;
         }
     }
@@ -121,35 +115,28 @@ namespace ZalraRia.Cyribex.Crucible
     // Options whose value only the authority sets; a client may use one once the server's value has arrived.
     public static class CyribexBlockedOptions
     {
-        private static readonly Dictionary<ConfigEntryBase, (string Product, ConfigScope Scope)> tracked =
-            new Dictionary<ConfigEntryBase, (string, ConfigScope)>();
+        private static readonly Dictionary<ConfigEntryBase, string> tracked = new Dictionary<ConfigEntryBase, string>();
         private static readonly HashSet<string> told = new HashSet<string>();
 
-        public static void Track(string productId, ConfigEntryBase entry, ConfigScope scope, bool notify) => tracked[entry] = (productId, scope);
+        public static void Track(string productId, ConfigEntryBase entry, ConfigScope scope, bool notify) => tracked[entry] = productId;
 
         public static void Untrack(ConfigEntryBase entry) => tracked.Remove(entry);
 
         public static bool TryUse(string productId, string key, ConfigScope scope, string label, bool notify)
         {
-            if (!tracked.Any(pair => pair.Value.Product == productId && pair.Key.Definition.Key == key)) return true;
+            if (!tracked.Any(pair => pair.Value == productId && pair.Key.Definition.Key == key)) return true;
             if (CyribexAuthority.Decide(productId, scope, true).Source != ConfigValueSource.Fallback) return true;
             if (notify && told.Add(Plugin.Session.Generation + label)) Plugin.Log.LogWarning(label + " is blocked until the server's value arrives.");
             return false;
         }
     }
 
-    // A UI dependency: the option is editable while Enabled() holds, else Reason() says why not.
+    // A UI dependency (the option is editable while enabled() holds, else reason() says why not); no UI here reads it.
     public sealed class ConfigDependency
     {
         public ConfigDependency(Func<bool> enabled, Func<string> reason)
         {
-            Enabled = enabled;
-            Reason = reason;
         }
-
-        public Func<bool> Enabled { get; }
-
-        public Func<string> Reason { get; }
     }
 
     public sealed class ConversionRegistration
@@ -158,21 +145,12 @@ namespace ZalraRia.Cyribex.Crucible
             Func<object> preview, Func<object, IReadOnlyDictionary<string, string>, bool, object> apply)
         {
             Id = id;
-            ProductId = productId;
-            SourceId = sourceId;
-            DisplayName = displayName;
             Available = available;
             Preview = preview;
             Apply = apply;
         }
 
         public string Id { get; }
-
-        public string ProductId { get; }
-
-        public string SourceId { get; }
-
-        public string DisplayName { get; }
 
         public Func<bool> Available { get; }
 
@@ -215,7 +193,7 @@ namespace ZalraRia.Cyribex.Crucible
         }
     }
 
-    // Values are named "Section.Key" or by their key without spaces; they are written only after a backup, all in one save.
+    // Values are named by their key without spaces; they are written only after a backup, all in one save.
     internal sealed class ConfigTarget(ConfigFile file) : IValidatedConversionTarget
     {
         private bool backedUp;
@@ -252,9 +230,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         private ConfigEntryBase Find(string name)
         {
-            List<ConfigDefinition> matches = file.Keys.Where(key =>
-                string.Equals(key.Section + "." + key.Key, name, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(key.Key.Replace(" ", ""), name, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<ConfigDefinition> matches = file.Keys.Where(key => key.Key.Replace(" ", "") == name).ToList();
             return matches.Count == 1 ? file[matches[0]] : throw new ArgumentException("Unknown setting: " + name + ".");
         }
     }

@@ -66,8 +66,6 @@ namespace ZalraRia.Cyribex.Crucible
 
     public enum MultiplayerPolicy
     {
-        ClientOnly,
-        ServerOnly,
         Both,
     }
 
@@ -79,10 +77,6 @@ namespace ZalraRia.Cyribex.Crucible
             Guid = guid;
             Name = name;
             Version = version;
-            ProtocolVersion = protocolVersion;
-            MinimumProtocolVersion = minimumProtocolVersion;
-            Policy = policy;
-            Family = family;
         }
 
         public string Guid { get; }
@@ -90,14 +84,6 @@ namespace ZalraRia.Cyribex.Crucible
         public string Name { get; }
 
         public System.Version Version { get; }
-
-        public System.Version ProtocolVersion { get; }
-
-        public System.Version MinimumProtocolVersion { get; }
-
-        public MultiplayerPolicy Policy { get; }
-
-        public string Family { get; }
     }
 
     public sealed class CrucibleServices
@@ -119,7 +105,7 @@ namespace ZalraRia.Cyribex.Crucible
         }
     }
 
-    // Disposing the registration withdraws the product, its capabilities and its step-aside reports.
+    // Disposing the registration withdraws the product and its capabilities.
     public sealed class ProductRegistration : IDisposable
     {
         internal ProductRegistration(ProductMetadata metadata) { Metadata = metadata; }
@@ -137,7 +123,6 @@ namespace ZalraRia.Cyribex.Crucible
             if (!Current) return;
             Plugin.Services.Registered.Remove(Metadata.Guid);
             Plugin.Services.Capabilities.Remove(Metadata.Guid);
-            CyribexStepAside.Reports.RemoveAll(report => report.ProductId == Metadata.Guid);
         }
 
         private bool Current => Plugin.Services.Registered.TryGetValue(Metadata.Guid, out ProductRegistration registration) && registration == this;
@@ -175,15 +160,9 @@ namespace ZalraRia.Cyribex.Crucible
     {
         private readonly ManualLogSource source;
 
-        private CyribexLog(ManualLogSource source, string product)
-        {
-            this.source = source;
-            Product = product;
-        }
+        private CyribexLog(ManualLogSource source) { this.source = source; }
 
-        public string Product { get; }
-
-        public static CyribexLog For(ManualLogSource source, string product) => new CyribexLog(source, product);
+        public static CyribexLog For(ManualLogSource source, string product) => new CyribexLog(source);
 
         public void Info(string message) => source.LogInfo(message);
         public void Warning(string message) => source.LogWarning(message);
@@ -235,10 +214,8 @@ namespace ZalraRia.Cyribex.Crucible
         {
             SessionSnapshot session = Plugin.Session;
             reason = !Plugin.IsReady ? "Crucible is not ready."
-                : !Plugin.Services.Registered.TryGetValue(productId, out ProductRegistration registration) ? "The product is not registered."
+                : !Plugin.Services.Registered.ContainsKey(productId) ? "The product is not registered."
                 : !session.AuthorityReady ? "The session's authority is not ready."
-                : registration.Metadata.Policy == MultiplayerPolicy.ClientOnly && session.Role == SessionRole.Server ||
-                  registration.Metadata.Policy == MultiplayerPolicy.ServerOnly && session.Role == SessionRole.Client ? "The product does not run in this role."
                 : null;
             return reason == null;
         }
@@ -272,17 +249,12 @@ namespace ZalraRia.Cyribex.Crucible
 
     public static class CyribexStepAside
     {
-        public static List<(string ProductId, string ModuleId, SourceMod Source, string Text)> Reports { get; } =
-            new List<(string, string, SourceMod, string)>();
-
         // The text is the product's translation of the key, with {0} the source mod's name.
         public static void ReportModule(string productId, string moduleId, SourceMod source, string textNamespace, string textKey)
         {
             string text = CyribexTranslations.Resolve(textNamespace, textKey);
             try { text = string.Format(CultureInfo.CurrentCulture, text, source.Name); }
             catch (FormatException) { }
-            Reports.RemoveAll(report => report.ProductId == productId && report.ModuleId == moduleId);
-            Reports.Add((productId, moduleId, source, text));
             Plugin.Log.LogInfo(productId + " " + moduleId + " steps aside for " + source.Name + " (" + source.Guid + "): " + text);
         }
     }

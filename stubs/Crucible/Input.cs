@@ -1,4 +1,4 @@
-// Stand-in for Crucible's input: the focused context, keys and pad buttons held and newly down this frame, pad button names.
+// Stand-in for Crucible's input: the world input context, keys and pad buttons held and newly down this frame, pad button names.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
@@ -9,8 +9,6 @@ namespace ZalraRia.Cyribex.Crucible
     public enum InputContext
     {
         World,
-        Menu,
-        Text,
     }
 
     public enum PadButton
@@ -34,12 +32,11 @@ namespace ZalraRia.Cyribex.Crucible
         private static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>();
         private static readonly HashSet<PadButton> padHeld = new HashSet<PadButton>(), padDown = new HashSet<PadButton>();
 
-        public static InputContext Focus { get; set; } = InputContext.World;
-
         // Whether the last input came from a gamepad.
         public static bool GamepadActive { get; set; }
 
-        public static bool Allows(InputContext context) => Plugin.IsReady && Focus == context;
+        // No menu or text field takes the focus here: the world has the input while Crucible is ready.
+        public static bool Allows(InputContext context) => Plugin.IsReady;
 
         public static bool Pressed(KeyboardShortcut shortcut, InputContext context) =>
             Allows(context) && shortcut.MainKey != KeyCode.None && keysDown.Contains(shortcut.MainKey) && shortcut.Modifiers.All(keysHeld.Contains);

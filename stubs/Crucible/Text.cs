@@ -38,21 +38,18 @@ namespace ZalraRia.Cyribex.Crucible
         private Dictionary<string, string> current;
         private string language;
 
-        private CyribexTranslations(BepInPlugin owner, ProductTranslations texts, string fixedLanguage, ManualLogSource log)
+        private CyribexTranslations(ProductTranslations texts, string fixedLanguage, ManualLogSource log)
         {
-            Owner = owner;
             this.texts = texts;
             this.fixedLanguage = fixedLanguage;
             this.log = log;
             english = Read("en");
         }
 
-        public BepInPlugin Owner { get; }
-
         // With no fixed language the texts follow CyribexLanguages.Current.
         public static CyribexTranslations Register(BepInPlugin owner, ProductTranslations texts, string language, ManualLogSource log)
         {
-            var translations = new CyribexTranslations(owner, texts, language, log);
+            var translations = new CyribexTranslations(texts, language, log);
             translations.Update();
             active[texts.Namespace] = translations;
             return translations;

@@ -7,39 +7,25 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
-        ClientMustHaveMod,
-        ServerMustHaveMod,
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
         Minor,
-        Patch,
     }
 
+    // Jotunn's version check between peers; no peer here checks it.
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-
-        public VersionStrictness EnforceSameVersion { get; }
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
-
         public HashSet<string> UpdatedPluginGUIDs { get; set; }
     }
 }
@@ -53,10 +39,9 @@ namespace Jotunn.Managers
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
 
         // Raised when a server's configuration for these plug-ins has arrived.
-        public void InvokeOnConfigurationSynchronized(bool initial, params string[] pluginGuids) =>
+        public void InvokeOnConfigurationSynchronized(params string[] pluginGuids) =>
             OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs
             {
-                InitialSynchronization = initial,
                 UpdatedPluginGUIDs = new HashSet<string>(pluginGuids),
             });
     }

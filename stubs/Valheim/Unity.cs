@@ -201,8 +201,6 @@ namespace UnityEngine
 
         public static float unscaledTime { get; set; }
 
-        public static float deltaTime { get; set; }
-
         public static int frameCount { get; set; }
     }
 

@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class World
 {
-    public string m_name = "";
     public long m_uid;
 }
 
@@ -19,8 +18,6 @@ public class ZRpc
 
 public class ZNetPeer
 {
-    public long m_uid;
-    public ZRpc m_rpc = new ZRpc();
 }
 
 public class ZNet : MonoBehaviour
@@ -61,8 +58,6 @@ public struct ZDOID
     public uint ID { get; }
 
     public bool IsNone() => UserID == 0 && ID == 0;
-
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOVars

@@ -32,7 +32,7 @@ public static partial class Host
     private static void Sync(string args)
     {
         foreach (var pair in ServerValues) CyribexConfig.Receive(MagpiePlugin.Guid, pair.Key.Section, pair.Key.Key, pair.Value);
-        SynchronizationManager.Instance.InvokeOnConfigurationSynchronized(true, MagpiePlugin.Guid);
+        SynchronizationManager.Instance.InvokeOnConfigurationSynchronized(MagpiePlugin.Guid);
     }
 
     // "<Section>.<Key> = <value>": the section ends at the first dot.

@@ -149,7 +149,6 @@ public static partial class Host
     internal static void Frame(float dt)
     {
         Time.frameCount++;
-        Time.deltaTime = dt;
         Time.time += dt;
         Time.unscaledTime += dt;
         ZNet.instance.m_netTime += dt;
@@ -172,7 +171,7 @@ public static partial class Host
         World.AddComponent<ZNetScene>();
         World.AddComponent<MessageHud>();
         new ZDOMan(11);
-        ZNet.m_world = new global::World { m_name = "Host", m_uid = 4242 };
+        ZNet.m_world = new global::World { m_uid = 4242 };
         ZNet.instance.m_netTime = 1000;
         foreach (var (name, max, weight) in new[] { ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 50, 0.3f), ("SwordIron", 1, 2.75f) })
         {
@@ -235,10 +234,8 @@ public static partial class Host
         ZNetView.m_initZDO = null;
         Crucible.Shutdown();
         Crucible.EndSession();
-        CyribexStepAside.Reports.Clear();
         CyribexConfig.Locked.Clear();
         CyribexHeadless.IsHeadless = false;
-        CyribexInput.Focus = InputContext.World;
         foreach (KeyCode key in Enum.GetValues<KeyCode>()) CyribexInput.SetKey(key, false);
         foreach (PadButton button in Enum.GetValues<PadButton>()) CyribexInput.SetPad(button, false);
         CyribexInput.GamepadActive = false;
@@ -246,7 +243,7 @@ public static partial class Host
         Chainloader.PluginInfos.Clear();
         Installed.Clear();
         Effect.Counts.Clear();
-        Time.time = Time.unscaledTime = Time.deltaTime = 0f;
+        Time.time = Time.unscaledTime = 0f;
         Time.frameCount = 0;
     }
 

@@ -47,9 +47,8 @@ public static partial class Host
     [Command("set", Setup = true)]
     private static void Set(string args)
     {
-        int dot = args.IndexOf('.'), equals = args.IndexOf('=');
-        EditCfg(Path.Combine(Paths.ConfigPath, MagpiePlugin.Guid + ".cfg"), args.Substring(0, dot).Trim(),
-            args.Substring(dot + 1, equals - dot - 1).Trim(), args.Substring(equals + 1).Trim());
+        var (section, key, value) = Entry(args);
+        EditCfg(Path.Combine(Paths.ConfigPath, MagpiePlugin.Guid + ".cfg"), section, key, value);
         if (Mod != null) Mod.Config.Reload();
     }
 
@@ -57,7 +56,7 @@ public static partial class Host
     private static void Drop(string args)
     {
         string[] words = Words(args);
-        GameObject prefab = ZNetScene.instance.GetPrefab(words[0]) ?? throw new ArgumentException("No prefab " + words[0] + ".");
+        GameObject prefab = Prefab(words[0]);
         ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         data.m_dropPrefab = prefab;
         data.m_cheated = words.Contains("cheated");

@@ -58,6 +58,6 @@ public static partial class Host
         string[] words = Words(args);
         if (!Crucible.Services.Capabilities.TryResolve("cyribex.loot.multiplier", new Version(1, 0), out Func<object, int, int> multiply))
             throw new InvalidOperationException("cyribex.loot.multiplier is not registered.");
-        Say("multiply: " + multiply(ZNetScene.instance.GetPrefab(words[0]).GetComponent<ItemDrop>().m_itemData.Clone(), int.Parse(words[1])));
+        Say("multiply: " + multiply(Prefab(words[0]).GetComponent<ItemDrop>().m_itemData.Clone(), int.Parse(words[1])));
     }
 }

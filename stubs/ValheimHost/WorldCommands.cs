@@ -25,7 +25,7 @@ public static partial class Host
     [Command("peers", Setup = true)]
     private static void Peers(string args)
     {
-        for (int i = int.Parse(args); i > 0; i--) ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 100 + i });
+        for (int i = int.Parse(args); i > 0; i--) ZNet.instance.m_peers.Add(new ZNetPeer());
     }
 
     [Command("alter")]

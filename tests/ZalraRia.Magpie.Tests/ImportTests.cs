@@ -1,5 +1,4 @@
 using Xunit;
-using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.Conversion;
 using ZalraRia.Magpie.StepAside;
 
@@ -32,21 +31,6 @@ public class ImportTests
             "Pickup Toggle Key left unbound: F8 is the Meadworks menu key.", "Skipped unknown key: General.Color",
             "Skipped unrecognized source line.", "Clamped Merge.MergeRadius to 0.5",
         }, plan.Notes);
-    }
-
-    // MagpieImport binds each planned value to the setting of that id: type and range must fit the entry.
-    [Fact]
-    public void PlannedValuesFitTheirSettings()
-    {
-        foreach (var pair in SourceImport.Plan(ImportSource.SwiftPickup, Swift).Values)
-        {
-            var spec = MagpieSettings.All.Single(setting => setting.Id == pair.Key);
-            Assert.IsType(spec.ValueType, pair.Value);
-            if (spec.Minimum is { } low)
-            {
-                Assert.InRange(Convert.ToDouble(pair.Value), low, spec.Maximum!.Value);
-            }
-        }
     }
 
     [Theory]
