@@ -96,6 +96,7 @@ namespace Accord.Neuro.Learning
         }
     }
 
+    /// <summary>The delta rule's per-sample gradient step is back-propagation's; on a network with hidden layers it runs through every layer.</summary>
     public class DeltaRuleLearning : BackPropagationLearning
     {
         public DeltaRuleLearning(ActivationNetwork network) : base(network) { }
@@ -196,6 +197,7 @@ namespace Accord.Neuro.Learning
             var H = J.TransposeThisAndMultiply(J) * Beta;
             var gradient = J.TransposeThisAndMultiply(e) * Beta - W * Alpha;
             double sse = e.DotProduct(e), objective = Beta * sse / 2 + Alpha * W.DotProduct(W) / 2;
+            // An adjustment below 1 (the plug-in's default is 0.1) counts as its inverse: λ grows after a failed step, shrinks after a good one.
             var factor = Max(Adjustment, 1 / Adjustment);
             var lambda = LearningRate;
             for (int tries = 0; tries < 30; tries++, lambda *= factor)
@@ -252,7 +254,7 @@ namespace Accord.Neuro.Learning
     public class SOMLearning : IUnsupervisedLearning
     {
         readonly DistanceNetwork network;
-        readonly int width;
+        protected readonly int width;
         public double LearningRate { get; set; } = 0.1;
         public double LearningRadius { get; set; } = 7;
 
@@ -296,15 +298,12 @@ namespace Accord.Neuro.Learning
 
     public class ElasticNetworkLearning : SOMLearning
     {
-        readonly int count;
-
         public ElasticNetworkLearning(DistanceNetwork network) : base(network, network.Output.Length, 1)
         {
-            count = network.Output.Length;
             LearningRadius = 0.5;
         }
 
-        protected override double Distance2(int a, int b) => Pow(Sin(PI * (a - b) / count), 2);
+        protected override double Distance2(int a, int b) => Pow(Sin(PI * (a - b) / width), 2);
     }
 
     public class ContrastiveDivergenceLearning : IUnsupervisedLearning

@@ -146,6 +146,7 @@ namespace Accord.MachineLearning.Clustering
     {
         public int NumberOfOutputs { get; set; } = 2;
         public double Perplexity { get; set; } = 50;
+        // Barnes-Hut's speed/accuracy trade-off; this t-SNE is exact, so it goes unused.
         public double Theta { get; set; } = 0.5;
 
         public double[][] Transform(double[][] x)

@@ -1,7 +1,6 @@
 // Stand-in for Accord.NET's Accord.Math, Accord.Math.Random, Accord.Math.Optimization.Losses and Accord.IO: helpers, the shared generator, the serializer.
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using static System.Math;
@@ -55,28 +54,20 @@ namespace Accord.Math.Optimization.Losses
 
 namespace Accord.IO
 {
-    public enum SerializerCompression { None, GZip }
+    public enum SerializerCompression { None }
 
     public static class Serializer
     {
-        public static byte[] Save<T>(T obj, SerializerCompression compression = SerializerCompression.None)
+        public static byte[] Save<T>(T obj)
         {
             var stream = new MemoryStream();
-            Save(obj, stream, compression);
+            Save(obj, stream);
             return stream.ToArray();
         }
 
-        public static void Save<T>(T obj, Stream stream, SerializerCompression compression = SerializerCompression.None)
-        {
-            if (compression == SerializerCompression.None)
-                new BinaryFormatter().Serialize(stream, obj);
-            else
-                using (var zip = new GZipStream(stream, CompressionMode.Compress, true))
-                    new BinaryFormatter().Serialize(zip, obj);
-        }
+        public static void Save<T>(T obj, Stream stream) => new BinaryFormatter().Serialize(stream, obj);
 
         public static T Load<T>(Stream stream, SerializerCompression compression = SerializerCompression.None)
-            => (T)new BinaryFormatter().Deserialize(
-                compression == SerializerCompression.None ? stream : new GZipStream(stream, CompressionMode.Decompress));
+            => (T)new BinaryFormatter().Deserialize(stream);
     }
 }

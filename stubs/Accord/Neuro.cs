@@ -41,6 +41,7 @@ namespace Accord.Neuro
     public class RectifiedLinearFunction : IActivationFunction
     {
         public double Function(double x) => Max(0, x);
+        // Departs from the true slope (0 below zero): the learners get 1% of the normal slope there, so a cut-off unit can recover.
         public double Derivative2(double y) => y > 0 ? 1 : 0.01;
     }
 
@@ -57,6 +58,8 @@ namespace Accord.Neuro
         readonly double alpha;
         public LinearFunction(double alpha) { this.alpha = alpha; }
         public double Function(double x) => Max(-1, Min(1, alpha * x));
+        // Departs from the true slope (0 where clipped at -1 or 1): the learners get 1% of the normal slope there, so the
+        // plug-in's default Gaussian units (this function, below) with RProp keep learning instead of getting stuck.
         public double Derivative2(double y) => Abs(y) < 1 ? alpha : alpha * 0.01;
     }
 
@@ -97,6 +100,7 @@ namespace Accord.Neuro
             {
                 var w = Neurons[j].Weights;
                 double s = 0;
+                // A distance layer (no function) gives each neuron's Manhattan distance to the input.
                 if (Function == null)
                     for (int i = 0; i < w.Length; i++) s += Abs(w[i] - x[i]);
                 else
@@ -130,6 +134,10 @@ namespace Accord.Neuro
             return Output = input;
         }
 
+        /// <summary>
+        /// Every weight and threshold uniform in [0,1). The Kohonen maps start from this (their inputs are scaled to [0,1]);
+        /// the plug-in re-initialises its activation networks (Nguyen-Widrow) and the RBM starts from small Gaussian weights.
+        /// </summary>
         public virtual void Randomize()
         {
             foreach (var n in Layers.SelectMany(l => l.Neurons))

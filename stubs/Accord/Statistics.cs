@@ -1,6 +1,7 @@
 // Stand-in for Accord.NET's Accord.Statistics namespaces: Pearson correlation, principal component analysis, the multivariate normal density.
 using System;
 using System.Linq;
+using Accord.MachineLearning;
 using MathNet.Numerics.LinearAlgebra;
 using static System.Math;
 
@@ -11,7 +12,7 @@ namespace Accord.Statistics
         public static double[][] Correlation(double[][] matrix)
         {
             int n = matrix.Length, p = matrix[0].Length;
-            var means = Enumerable.Range(0, p).Select(j => matrix.Average(r => r[j])).ToArray();
+            var means = Vectors.Mean(matrix, p);
             var deviations = matrix.Select(r => r.Select((v, j) => v - means[j]).ToArray()).ToArray();
             var sd = Enumerable.Range(0, p).Select(j => Sqrt(deviations.Sum(r => r[j] * r[j]) / (n - 1))).ToArray();
             return Enumerable.Range(0, p).Select(i => Enumerable.Range(0, p)
@@ -52,7 +53,7 @@ namespace Accord.Statistics.Analysis
         {
             int n = x.Length, d = x[0].Length;
             NumberOfInputs = d;
-            Means = Enumerable.Range(0, d).Select(j => x.Average(r => r[j])).ToArray();
+            Means = Vectors.Mean(x, d);
             StandardDeviations = Enumerable.Range(0, d).Select(j => Sqrt(x.Sum(r => Pow(r[j] - Means[j], 2)) / (n - 1))).ToArray();
             var svd = Matrix<double>.Build.DenseOfRowArrays(x.Select(Adjust)).Svd();
             ComponentVectors = svd.VT.ToRowArrays();

@@ -8,7 +8,7 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Data
 {
-    public enum GH_SimplificationMode { None, CollapseAllOverlaps }
+    public enum GH_SimplificationMode { CollapseAllOverlaps }
 
     /// <summary>Branch address such as {0;2}; paths sort element by element, a shorter prefix first.</summary>
     public sealed class GH_Path : IComparable<GH_Path>, IEquatable<GH_Path>
@@ -88,7 +88,7 @@ namespace Grasshopper.Kernel.Data
         /// <summary>Drops every path element that has the same value in all paths, keeping at least one.</summary>
         public bool Simplify(GH_SimplificationMode mode)
         {
-            if (mode == GH_SimplificationMode.None || PathCount == 0) return false;
+            if (PathCount == 0) return false;
             var min = Paths.Min(p => p.Length);
             var drop = Enumerable.Range(0, min).Where(k => Paths.All(p => p[k] == Paths[0][k])).ToList();
             if (drop.Count == min) drop.RemoveAt(drop.Count - 1);

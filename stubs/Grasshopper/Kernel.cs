@@ -9,11 +9,11 @@ using Grasshopper.Kernel.Attributes;
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_Exposure { hidden, primary, secondary, tertiary, quarternary, quinary, senary, septenary }
+    public enum GH_Exposure { hidden, primary, secondary, tertiary, quarternary, quinary, septenary }
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_ParamKind { floating, input, output }
-    public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
-    public enum GH_GetterResult { success, cancel, accept }
+    public enum GH_RuntimeMessageLevel { Remark, Warning, Error }
+    public enum GH_GetterResult { cancel }
 
     public abstract class GH_AssemblyInfo
     {
@@ -116,7 +116,6 @@ namespace Grasshopper.Kernel
         #region messages
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => m_messages.Add((level, text));
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => m_messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
-        public GH_RuntimeMessageLevel RuntimeMessageLevel => m_messages.Select(m => m.Level).DefaultIfEmpty().Max();
         public void ClearRuntimeMessages() => m_messages.Clear();
         #endregion
 
@@ -126,11 +125,8 @@ namespace Grasshopper.Kernel
         public void SetValue(string name, bool value) => m_values[name] = value;
         public void SetValue(string name, int value) => m_values[name] = value;
 
-        public Guid RecordUndoEvent(string name)
-        {
-            OnPingDocument()?.UndoRecords.Add(name);
-            return Guid.NewGuid();
-        }
+        /// <summary>Nothing here undoes, so an undo event only gets its id.</summary>
+        public Guid RecordUndoEvent(string name) => Guid.NewGuid();
         #endregion
 
         #region menus
@@ -190,7 +186,6 @@ namespace Grasshopper.Kernel
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void BeforeSolveInstance() { }
-        protected virtual void AfterSolveInstance() { }
 
         public override void CreateAttributes() => m_attributes = new GH_ComponentAttributes(this);
 
@@ -230,7 +225,6 @@ namespace Grasshopper.Kernel
                 try { SolveInstance(da); }
                 catch (Exception e) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, e.Message); }
             }
-            AfterSolveInstance();
         }
 
         public override bool Write(GH_IWriter writer)

@@ -287,7 +287,7 @@ namespace Grasshopper.Kernel.Parameters
 
 namespace Grasshopper.Kernel.Special
 {
-    /// <summary>A list of named values; it outputs the selected item's value (the first item when none is selected).</summary>
+    /// <summary>A list of named values; it outputs the first item's value.</summary>
     public class GH_ValueList : GH_Param<IGH_Goo>
     {
         public GH_ValueList() : base("Value List", "List", "Provides a list of preset values to choose from", "Params", "Input", GH_ParamAccess.item) { }
@@ -297,7 +297,7 @@ namespace Grasshopper.Kernel.Special
 
         protected override void CollectPersistentData()
         {
-            var item = ListItems.FirstOrDefault(i => i.Selected) ?? ListItems.FirstOrDefault();
+            var item = ListItems.FirstOrDefault();
             if (item != null) m_data.Append(item.Value, new GH_Path(0));
         }
     }
@@ -308,7 +308,6 @@ namespace Grasshopper.Kernel.Special
 
         public string Name { get; set; }
         public string Expression { get; set; }
-        public bool Selected { get; set; }
 
         /// <summary>A quoted expression is text; otherwise an integer, a number or a boolean.</summary>
         public IGH_Goo Value

@@ -164,7 +164,6 @@ namespace Grasshopper.Kernel
         private readonly List<GH_ScheduleDelegate> m_scheduled = new List<GH_ScheduleDelegate>();
 
         public List<IGH_DocumentObject> Objects { get; } = new List<IGH_DocumentObject>();
-        public List<string> UndoRecords { get; } = new List<string>();
         public bool SolutionRunning { get; private set; }
 
         /// <summary>Adds the object; update lays out its attributes at once.</summary>

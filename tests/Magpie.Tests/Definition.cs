@@ -41,7 +41,5 @@ namespace Magpie.Tests
 
         public static double[] Numbers(this string output, string key)
             => output.Of(key).Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-
-        public static int MaxIndex(this double[] values) => Array.IndexOf(values, values.Max());
     }
 }

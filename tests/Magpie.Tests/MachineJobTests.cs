@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using static Magpie.Components.MagPieExtensions;
 using static Magpie.Tests.Definition;
 
 namespace Magpie.Tests

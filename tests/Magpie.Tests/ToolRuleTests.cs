@@ -68,7 +68,7 @@ namespace Magpie.Tests
             Assert.Equal("3", output.Of("r.Iteration {0}"));
         }
 
-        /// <summary>S5: the classifier's "BiPolarity" input reaches its tuning data, and a change rebuilds the live machine.</summary>
+        /// <summary>The classifier's "BiPolarity" input reaches its tuning data, and a change rebuilds the live machine.</summary>
         [Theory]
         [InlineData("Magpie.Components.Tools.MachineTunerComponent")]
         [InlineData("Magpie.Components.MachineTunerComponent")]

@@ -21,7 +21,7 @@ namespace Magpie
             FitOutDomain(TableOfLables.Length);
         }
         public ClassifierMachine(int inputCount, int hidden, string[] labels, TuningData t) :
-            base(new ActivationNetwork(t.Flag ? new BipolarSigmoidFunction(t.Alpha) : new SigmoidFunction(t.Alpha), inputCount, hidden, labels.Length), t)
+            base(new ActivationNetwork(Utilities.GetActivationFunction(t.Alpha, t.Flag ? Types.ActivationType.BiSigmoid : Types.ActivationType.Sigmoid), inputCount, hidden, labels.Length), t)
         {
             this.TableOfLables = labels;
             FitOutDomain(TableOfLables.Length);

@@ -161,12 +161,12 @@ namespace Magpie.AbstractMachines
             }
         }
 
+        public override void Teach(int iteration, double[][] X, double[][] Y) => Teach(iteration, X);
+
         /// <summary>
         /// Fits input domains to this data before training, so later Teach calls reuse the same
         /// scaling.
         /// </summary>
-        public override void Teach(int iteration, double[][] X, double[][] Y) => Teach(iteration, X);
-
         protected void TeachInitial(int iteration, double[][] X)
         {
             FitInDomain(X);
