@@ -68,7 +68,7 @@ public class MergeHostTests
     [InlineData(10, 5, "phase1", "Merge rolled back: 5 removed", "Wood x15")]
     [InlineData(10, 5, "phase2", "Merge removal finished", "Wood x15")]
     [InlineData(45, 10, "phase2", null, "Wood x5, Wood x50")]
-    public void InterruptedMergeIsReconciledAfterReload(int target, int source, string phase, string reconciled, string stacks)
+    public void InterruptedMergeIsReconciledAfterReload(int target, int source, string phase, string? reconciled, string stacks)
     {
         string[] output = Scenario.Run("drop Wood " + target + " 10 0 0", "drop Wood " + source + " 10 0 1", "save at merge " + phase,
             "seconds 3", "reload", "seconds 13", "show drops", "show zdo #2");
