@@ -13,8 +13,6 @@ namespace Magpie.Tests
     /// <summary>Runs definitions on the stand-in host's document and reads the lines they print.</summary>
     internal static class Definition
     {
-        public const string Computer = "Magpie.Components.Tools.Computer", Report = "Magpie.Components.Tools.Report";
-
         /// <summary>A trained machine of each kind, labelled x, and an input its Computer takes.</summary>
         public static readonly Dictionary<string, (string Lines, string Input)> Machines = new()
         {

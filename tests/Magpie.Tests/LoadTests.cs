@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using GrasshopperHost;
 using Grasshopper.Kernel;
 using Xunit;
 
@@ -39,6 +40,15 @@ namespace Magpie.Tests
                 Assert.IsType<Bitmap>(o.Icon_24x24);
                 Assert.NotEqual(Guid.Empty, o.ComponentGuid);
             });
+        }
+
+        /// <summary>The older copies that share a ComponentGuid are internal, so the current class of each id is registered.</summary>
+        [Fact]
+        public void GrasshopperRegistersOneClassForEachIdWithoutConflicts()
+        {
+            var report = Host.Load();
+            Assert.DoesNotContain(report, l => l.StartsWith("id conflict"));
+            Assert.Equal("18 objects registered", report.Last());
         }
     }
 }

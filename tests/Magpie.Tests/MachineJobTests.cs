@@ -23,7 +23,7 @@ namespace Magpie.Tests
                 set v.Y {0} 0 | 0.25 | 1
                 set v.Activation Sigmoid
                 set v.Learner "{{learner}}"
-                place c {{Computer}}
+                place c Computer
                 wire v.0 c.0
                 set c.I 0.5
                 solve
@@ -42,12 +42,12 @@ namespace Magpie.Tests
                 set k.X {0} 0 0 | 0 1 | 5 5 | 5 6
                 set k.Labels b b a a
                 set k.Hidden 4
-                place c {{Computer}}
+                place c Computer
                 wire k.0 c.0
                 set c.I 0 1
                 place s Classification Machine
                 set s.X {0;0} 0 0 {0;1} 0 1 {1;0} 5 5 {1;1} 5 6 {2;0} 0 9 {2;1} 1 9
-                place d {{Computer}}
+                place d Computer
                 wire s.0 d.0
                 set d.I 5 6
                 solve
@@ -70,10 +70,10 @@ namespace Magpie.Tests
             var output = Run($$"""
                 place b Boltzmann Machine
                 set b.X {0} 1 1 0 0 | 1 1 0 0 | 0 0 1 1 | 0 0 1 1
-                place c {{Computer}}
+                place c Computer
                 wire b.0 c.0
                 set c.I 1 1 0 0
-                place d {{Computer}}
+                place d Computer
                 wire b.0 d.0
                 wire c.O d.I
                 solve
@@ -102,7 +102,7 @@ namespace Magpie.Tests
                 set k.X {0} 0 0 | 0 1 | 1 0 | 1 1 | 0.5 0.5
                 set k.Columns 3
                 set k.Rows {{rows}}
-                place c {{Computer}}
+                place c Computer
                 wire k.0 c.0
                 set c.I 1 0
                 place e Evaluate Kohonen Map
@@ -202,10 +202,10 @@ namespace Magpie.Tests
         {
             var output = Run($$"""
                 {{Machines[kind].Lines}}
-                place c {{Computer}}
+                place c Computer
                 wire x.0 c.0
                 set c.I {{Machines[kind].Input}}
-                place r {{Report}}
+                place r Report
                 wire x.0 r.0
                 solve
                 print c
@@ -239,9 +239,9 @@ namespace Magpie.Tests
                 place z Extra Trainer
                 set z.X {0} 0 0
                 wire g.0 z.0
-                place r {{Report}}
+                place r Report
                 wire t.0 r.0
-                place q {{Report}}
+                place q Report
                 wire u.0 q.0
                 solve
                 print r.Iteration
@@ -262,7 +262,7 @@ namespace Magpie.Tests
         {
             var output = Run($$"""
                 {{Machines["vanilla"].Lines}}
-                place r {{Report}}
+                place r Report
                 wire x.0 r.0
                 solve
                 print r.Iteration
@@ -290,7 +290,7 @@ namespace Magpie.Tests
                 {{Machines[kind].Lines}}
                 place m Magpie.GH.Param_Machine
                 wire x.0 m
-                place c {{Computer}}
+                place c Computer
                 wire m c.0
                 set c.I {{Machines[kind].Input}}
                 solve

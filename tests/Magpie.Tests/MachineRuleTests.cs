@@ -7,26 +7,6 @@ namespace Magpie.Tests
     /// <summary>The rules, branches and error paths the machine jobs rest on.</summary>
     public class MachineRuleTests
     {
-        private const string Vanilla = "place v Vanilla Machine\nset v.X {0} 0 | 1\nset v.Y {0} 0 | 1\nwire v.0 x.0";
-
-        /// <summary>Older copies share their group's ComponentGuid; each is placed by its full class name and solves.</summary>
-        [Theory]
-        [InlineData("Magpie.VanilaMachineComponent", "set x.X {0} 0 | 1\nset x.Y {0} 0 | 1", "x.0 {0}", "VanillaMachine")]
-        [InlineData("Magpie.BoltzmanComponent", "set x.X {0} 1 0 | 0 1", "x.0 {0}", "BoltzmanMachine")]
-        [InlineData("Magpie.MagpiesComponent", "set x.X {0} 0 0 | 0 1 | 5 5", "x.0 {0}", "KMeansClusterCollection")]
-        [InlineData("Magpie.Components.ClassificationComponent", "set x.X {0} 0 0 | 5 5\nset x.Labels a b", "x.0 {0}", "ClassifierMachine")]
-        [InlineData("Magpie.Components.Classification", "set x.Inputs {0} 0 0 | 5 5\nset x.Labels 0 1", "x.0 {0}", "Classifier [2]")]
-        [InlineData("Magpie.Components.KohonenComponent", "set x.X {0} 0 0 | 0 1 | 1 1\nset x.Columns 2\nset x.Rows 1", "x.0 {0}", "Kohonen' Map:")]
-        [InlineData("Magpie.Components.Maths.PrincipalComponent", "set x.X {0} 0 0 | 1 1 | 2 2.2", "x.0 {0}", "Principal-Component")]
-        [InlineData("Magpie.Components.Computer", Vanilla + "\nset x.I 1", "x message:", "Neural 1 → 1")]
-        [InlineData("Magpie.Components.Report", Vanilla, "x.0 {0}", "Type: VanillaMachine")]
-        [InlineData("Magpie.Param_Machine", "place a Magpie.Components.Classification\nset a.Inputs {0} 0 0 | 5 5\nset a.Labels 0 1\nwire a.0 x", "x {0}", "Classifier [2]")]
-        public void OlderCopyWithTheSameIdSolvesTheSameDefinition(string type, string lines, string key, string expected)
-        {
-            var output = Run($"place x {type}\n{lines}\nsolve\nprint {key.Split(' ')[0]}");
-            Assert.StartsWith(expected, output.Of(key));
-        }
-
         [Fact]
         public void ElasticNetRadiusIsTakenAfterRowsIsSetToOne()
         {
@@ -98,7 +78,7 @@ namespace Magpie.Tests
                 place k KohMap Machine
                 set k.X {0} 0 0 0 | 0 1 1 | 1 0 1 | 1 1 0
                 set k.Columns 2
-                place c {{Computer}}
+                place c Computer
                 wire k.0 c.0
                 set c.I {{input}}
                 solve
@@ -127,7 +107,7 @@ namespace Magpie.Tests
         [Fact]
         public void LiveMachineIsRebuiltWhenItsLayersChange()
         {
-            var output = Run($"{Machines["vanilla"].Lines}\nplace r {Report}\nwire x.0 r.0\nsolve\nset x.Layers 3\nsolve\nprint r.Iteration");
+            var output = Run($"{Machines["vanilla"].Lines}\nplace r Report\nwire x.0 r.0\nsolve\nset x.Layers 3\nsolve\nprint r.Iteration");
             Assert.Equal("2000", output.Of("r.Iteration {0}"));
         }
 

@@ -7,8 +7,6 @@ namespace Magpie.Tests
     /// <summary>The tuner, t-SNE, correlation, winner index, dispatch and mean jobs, each run from the host on small data.</summary>
     public class ToolJobTests
     {
-        private const string Tuner = "Magpie.Components.Tools.MachineTunerComponent";
-
         [Fact]
         public void KernelTunerTakesTheModelOfItsMachineTrainsItAndSurvivesSaveAndOpen()
         {
@@ -18,9 +16,9 @@ namespace Magpie.Tests
                 set v.X {0} 0 | 0.5 | 1
                 set v.Y {0} 0 | 0.25 | 1
                 set v.Learner "Back Propagation"
-                place t {{Tuner}}
+                place t Kernel Tuner
                 wire t.0 v.Tuner
-                place r {{Report}}
+                place r Report
                 wire v.0 r.0
                 solve
                 click t
@@ -78,7 +76,7 @@ namespace Magpie.Tests
         [Fact]
         public void WinnerIndexGivesTheIndexOfTheFirstLargestValue()
         {
-            var output = Run("place w Magpie.Components.Exteras.WinnerIndex\nset w.T 0.2 0.9 -3 0.9\nsolve\nprint w.I");
+            var output = Run("place w Winner Index\nset w.T 0.2 0.9 -3 0.9\nsolve\nprint w.I");
             Assert.Equal("1", output.Of("w.I {0}"));
         }
 

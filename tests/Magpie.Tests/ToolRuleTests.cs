@@ -9,19 +9,6 @@ namespace Magpie.Tests
     {
         private const string Classifier = "place k Classification Machine\nset k.X {0} 0 0 | 0 1 | 5 5 | 5 6\nset k.Labels a a b b";
 
-        /// <summary>Older copies share their group's ComponentGuid; each is placed by its full class name and solves.</summary>
-        [Theory]
-        [InlineData("Magpie.Components.Maths.CorrelationMatrix", "set x.Data {0} 1 4 | 2 3 | 3 2", "x.Matrix {0}", "^1 -1$")]
-        [InlineData("Magpie.Components.Maths.WinnerIndex", "set x.T 1 3 2", "x.I {0}", "^1$")]
-        [InlineData("Magpie.Components.MachineComps.T_SNE_Component", "set x.X {0} 0 | 1 | 2 | 3 | 10 | 11 | 12\nset x.D 2\nset x.P 2", "x.R {6}", @"^\S+ \S+$")]
-        [InlineData("Magpie.Components.MachineTunerComponent", Classifier + "\nwire x.0 k.Tuner\ndblclick x\nsave " + SavedFile + "\nopen " + SavedFile, "x.0 {0}", "^Classifier with Sigmoid  Iteration=10 ")]
-        [InlineData("Magpie.Components.MachineTuner", Classifier + "\nwire x.0 k.Tuner\nsave " + SavedFile + "\nopen " + SavedFile, "x.0 {0}", "^NANUnknown Data$")]
-        public void OlderToolCopyWithTheSameIdSolvesTheSameDefinition(string type, string lines, string key, string pattern)
-        {
-            var output = Run($"place x {type}\n{lines}\nsolve\nprint {key.Split(' ')[0]}");
-            Assert.Matches(pattern, output.Of(key));
-        }
-
         [Fact]
         public void TunerKeepsItsLastRecipientAndTheInputsThatStayWithTheirWires()
         {
@@ -30,7 +17,7 @@ namespace Magpie.Tests
                 place m KohMap Machine
                 set m.X {0} 0 0 | 0 1 | 1 0 | 1 1
                 set m.Columns 2
-                place t Magpie.Components.Tools.MachineTunerComponent
+                place t Kernel Tuner
                 click t
                 solve
                 print t
@@ -38,7 +25,7 @@ namespace Magpie.Tests
                 wire t.0 k.Tuner
                 click t
                 set t.2 0.9
-                place w Magpie.Components.Exteras.WinnerIndex
+                place w Winner Index
                 set w.T 0 0 0 5
                 wire w.I t.Seed
                 solve
@@ -47,9 +34,9 @@ namespace Magpie.Tests
                 click t
                 set t.3 0.4
                 set t.Iteration 3
-                place q {{Report}}
+                place q Report
                 wire k.0 q.0
-                place r {{Report}}
+                place r Report
                 wire m.0 r.0
                 solve
                 print t
@@ -69,17 +56,15 @@ namespace Magpie.Tests
         }
 
         /// <summary>The classifier's "BiPolarity" input reaches its tuning data, and a change rebuilds the live machine.</summary>
-        [Theory]
-        [InlineData("Magpie.Components.Tools.MachineTunerComponent")]
-        [InlineData("Magpie.Components.MachineTunerComponent")]
-        public void TunerPassesTheClassifiersBiPolarity(string tuner)
+        [Fact]
+        public void TunerPassesTheClassifiersBiPolarity()
         {
             var output = Run($$"""
                 {{Classifier}}
-                place t {{tuner}}
+                place t Kernel Tuner
                 wire t.0 k.Tuner
                 dblclick t
-                place r {{Report}}
+                place r Report
                 wire k.0 r.0
                 set t.BiPolarity true
                 solve
@@ -101,7 +86,7 @@ namespace Magpie.Tests
                 set v.Y {0} 0 | 1
                 set v.Layers 2
                 set v.Learner "Levenberg Marquardt"
-                place t Magpie.Components.Tools.MachineTunerComponent
+                place t Kernel Tuner
                 wire t.0 v.Tuner
                 solve
                 click t

@@ -12,7 +12,7 @@ using TuningType = Magpie.Components.TuningType;
 
 namespace Magpie
 {
-    public class BoltzmanComponent : NeuralComponents<BoltzmanMachine>
+    internal class BoltzmanComponent : NeuralComponents<BoltzmanMachine>
     {
         public override Components.TuningMODEL Model { get; } = new(TuningType.Contrastive_Divergence);
 

@@ -12,7 +12,7 @@ using static Magpie.Components.MagPieExtensions;
 
 namespace Magpie
 {
-    public class MagpiesComponent : MagComponent
+    internal class MagpiesComponent : MagComponent
     {
 
         private int method = 2;

@@ -6,7 +6,7 @@ using System.Drawing;
 
 namespace Magpie
 {
-    public class Param_Machine : GH_PersistentParam<NeuralMachine_Goo>
+    internal class Param_Machine : GH_PersistentParam<NeuralMachine_Goo>
     {
         public Param_Machine() : base("Model", "M", "", "Maths", "ML")
         { }

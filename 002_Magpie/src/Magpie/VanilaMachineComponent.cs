@@ -16,7 +16,7 @@ using TuningMODEL = Magpie.Components.TuningMODEL;
 
 namespace Magpie
 {
-    public class VanilaMachineComponent:NeuralComponents<VanillaMachine>
+    internal class VanilaMachineComponent:NeuralComponents<VanillaMachine>
     {
         private static string[] LearnerNames;
         private static string[] ActivationNames;

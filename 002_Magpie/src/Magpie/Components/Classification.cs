@@ -6,7 +6,7 @@ using System;
 
 namespace Magpie.Components
 {
-    public class Classification : MagPie_Component
+    internal class Classification : MagPie_Component
     {
         public Classification()
           : base("Neural Classification Machine", "Classification Machine")

@@ -11,7 +11,7 @@ using static Magpie.Components.MagPieExtensions;
 
 namespace Magpie.Components;
 
-public class ClassificationComponent : NeuralComponents<ClassifierMachine>
+internal class ClassificationComponent : NeuralComponents<ClassifierMachine>
 {
     public override TuningMODEL Model { get; } = new(TuningType.Classifier);
 

@@ -7,7 +7,7 @@ using Magpie.Properties;
 
 namespace Magpie.Components;
 
-public class Computer : MagComponent
+internal class Computer : MagComponent
 {
     public Computer()
         : base("Computer", "Computer", "Computes values with test-data")

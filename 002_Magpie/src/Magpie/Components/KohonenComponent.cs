@@ -15,7 +15,7 @@ using static Magpie.Components.MagPieExtensions;
 
 namespace Magpie.Components;
 
-public class KohonenComponent : NeuralComponents<DistanceMachine>
+internal class KohonenComponent : NeuralComponents<DistanceMachine>
 {
     public override TuningMODEL Model { get; } = new(TuningType.SOM, false);
 

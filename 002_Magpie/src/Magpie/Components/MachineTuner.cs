@@ -13,7 +13,7 @@ using System.Linq;
 namespace Magpie.Components
 {
 
-    public class MachineTuner : MagPie_Component
+    internal class MachineTuner : MagPie_Component
     {
         TuningType _model = TuningType.NAN;
         readonly Dictionary<TuningType, paramsData[]> bank = new Dictionary<TuningType, paramsData[]>()

@@ -11,7 +11,7 @@ using Magpie.Properties;
 
 namespace Magpie.Components
 {
-    public class MachineTunerComponent : GH_SuperComponent
+    internal class MachineTunerComponent : GH_SuperComponent
     {
         private Func<string> MakeString;
         private TuningMODEL _model = new TuningMODEL();

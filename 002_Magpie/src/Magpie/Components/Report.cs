@@ -8,7 +8,7 @@ using Param_Machine = Magpie.GH.Param_Machine;
 
 namespace Magpie.Components
 {
-    public class Report : MagComponent
+    internal class Report : MagComponent
     {
         public Report()
           : base("Report", "Report",

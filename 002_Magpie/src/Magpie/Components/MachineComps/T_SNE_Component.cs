@@ -8,7 +8,7 @@ using Magpie.Properties;
 
 namespace Magpie.Components.MachineComps
 {
-    public class T_SNE_Component : MagComponent
+    internal class T_SNE_Component : MagComponent
     {
         public T_SNE_Component()
           : base("T-SNE", "T-SNE",

@@ -8,7 +8,7 @@ using Magpie.Properties;
 
 namespace Magpie.Components.Maths
 {
-    public class CorrelationMatrix : MagComponent
+    internal class CorrelationMatrix : MagComponent
     {
         public CorrelationMatrix()
           : base("CorrelationMatrix", "CorrelationMatrix",

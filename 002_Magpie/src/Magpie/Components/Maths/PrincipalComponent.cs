@@ -14,7 +14,7 @@ using Magpie.Properties;
 
 namespace Magpie.Components.Maths
 {
-    public class PrincipalComponent : MagComponent
+    internal class PrincipalComponent : MagComponent
     {
         public PrincipalComponent()
           : base("PCA Kernel", "PCA",

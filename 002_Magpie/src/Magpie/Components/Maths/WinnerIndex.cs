@@ -6,7 +6,7 @@ using System.Drawing;
 
 namespace Magpie.Components.Maths
 {
-    public class WinnerIndex : MagComponent
+    internal class WinnerIndex : MagComponent
     {
         public WinnerIndex()
           : base("Winner Index", "Winner",
