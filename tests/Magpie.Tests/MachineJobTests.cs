@@ -104,10 +104,10 @@ namespace Magpie.Tests
                 set k.Rows {{rows}}
                 place c Computer
                 wire k.0 c.0
-                set c.I 1 0
+                set c.I 0 0
                 place e Evaluate Kohonen Map
                 wire k.0 e.0
-                set e.P 1,0,0
+                set e.P 0,0,0
                 set e.N 2
                 solve
                 print k
@@ -126,8 +126,8 @@ namespace Magpie.Tests
             Assert.Equal("0,0,0 1,0,0 2,0,0", output.Of("k.V {0}"));
             Assert.Equal(mapRows, output.Lines("k.V").Length);
             Assert.Equal("[SOM] Coordinate → 2", output.Of("c message:"));
-            Assert.Equal(output.Of("k.N {0;1}"), output.Of("c.O {0}"));
-            Assert.Equal(output.Of("k.N {0;1}"), output.Of("e.0 {0}"));
+            Assert.Equal(output.Of("k.N {0;0}"), output.Of("c.O {0}"));
+            Assert.Equal(output.Of("k.N {0;0}"), output.Of("e.0 {0}"));
         }
 
         [Fact]
@@ -193,8 +193,8 @@ namespace Magpie.Tests
 
         [Theory]
         [InlineData("vanilla", "Neural 1 → 1", "Activation Function: Sigmoid", 2000)]
-        [InlineData("classifier", "[Classifier] 2 → Classes=2", "Type: ClassifierMachine", 2000)]
-        [InlineData("boltzmann", "[RBM-Compute] 4 → 2", "Type: BoltzmanMachine", 2000)]
+        [InlineData("classifier", "[Classifier] 2 → Classes=2", "Activation Function: Sigmoid", 2000)]
+        [InlineData("boltzmann", "[RBM-Compute] 4 → 2", "Activation Function: Bernouli", 2000)]
         [InlineData("kohonen", "[SOM] Coordinate → 2", "Type: DistanceMachine", 2000)]
         [InlineData("clustering", "Clutering 2 → [Classes=2]", "Clustering Method: KMeansClusterCollection", 0)]
         [InlineData("pca", "PCA 2 → 2", "", 0)]
@@ -293,21 +293,26 @@ namespace Magpie.Tests
                 place c Computer
                 wire m c.0
                 set c.I {{Machines[kind].Input}}
+                place r Report
+                wire m r.0
                 solve
                 internalise m
                 solve
                 print m
                 print c.O
+                print r.Report
                 save {{SavedFile}}
                 open {{SavedFile}}
                 solve
                 print m
                 print c.O
+                print r.Report
                 """);
             Assert.Single(output.Lines("m {0}").Distinct());
             Assert.Equal(2, output.Lines("m {0}").Length);
             Assert.Single(output.Lines("c.O {0}").Distinct());
             Assert.Equal(2, output.Lines("c.O {0}").Length);
+            Assert.Single(output.Lines("r.Report {0}").Distinct());
         }
     }
 }

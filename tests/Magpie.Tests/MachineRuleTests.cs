@@ -99,15 +99,18 @@ namespace Magpie.Tests
         [Fact]
         public void VanillaWrapsItsIntegerChoicesAndWaitsForBothTrees()
         {
-            var output = Run("place v Vanilla Machine\nset v.X {0} 0 | 1\nset v.Activation 10\nset v.Learner 7\nsolve\nprint v\nprint v.0");
-            Assert.Equal("LevenbergMarquardt ← [BiSigmoid]", output.Of("v message:"));
+            var output = Run("place v Vanilla Machine\nset v.X {0} 0 | 1\nset v.Activation 15\nset v.Learner 7\nsolve\nprint v\nprint v.0");
+            Assert.Equal("LevenbergMarquardt ← [Identity]", output.Of("v message:"));
             Assert.Equal("empty", output.Of("v.0"));
         }
 
-        [Fact]
-        public void LiveMachineIsRebuiltWhenItsLayersChange()
+        [Theory]
+        [InlineData("vanilla", "set x.Layers 3")]
+        [InlineData("classifier", "set x.Hidden 3")]
+        [InlineData("boltzmann", "set x.X {0} 1 0 0 | 1 0 0 | 0 1 1 | 0 1 1")]
+        public void LiveMachineIsRebuiltWhenItsShapeChanges(string kind, string change)
         {
-            var output = Run($"{Machines["vanilla"].Lines}\nplace r Report\nwire x.0 r.0\nsolve\nset x.Layers 3\nsolve\nprint r.Iteration");
+            var output = Run($"{Machines[kind].Lines}\nplace r Report\nwire x.0 r.0\nsolve\n{change}\nsolve\nprint r.Iteration");
             Assert.Equal("2000", output.Of("r.Iteration {0}"));
         }
 

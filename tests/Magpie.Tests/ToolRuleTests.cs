@@ -77,8 +77,8 @@ namespace Magpie.Tests
 
         [Theory]
         [InlineData(200, null, 200)]
-        [InlineData(201, "Levenberg's iteration must be not above 200", 2)]
-        public void LevenbergMarquardtIterationAbove200IsWarnedAndSetToTwo(int iteration, string warning, int used)
+        [InlineData(201, "Levenberg's iteration must be not above 200", 200)]
+        public void LevenbergMarquardtIterationAbove200IsWarnedAndClampedTo200(int iteration, string warning, int used)
         {
             var output = Run($$"""
                 place v Vanilla Machine

@@ -31,6 +31,7 @@ namespace Magpie
         {
             Generator.Seed = t.Seed;
             Kernel = new RestrictedBoltzmannMachine(new BernoulliFunction(t.Alpha), inputCount, dimension);
+            ACTIVATION = Types.ActivationType.Bernouli;
             Compute = ComputeDimension; ;
             Teacher = new ContrastiveDivergenceLearning(Kernel)
             {

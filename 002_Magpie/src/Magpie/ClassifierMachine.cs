@@ -23,6 +23,7 @@ namespace Magpie
         public ClassifierMachine(int inputCount, int hidden, string[] labels, TuningData t) :
             base(new ActivationNetwork(Utilities.GetActivationFunction(t.Alpha, t.Flag ? Types.ActivationType.BiSigmoid : Types.ActivationType.Sigmoid), inputCount, hidden, labels.Length), t)
         {
+            ACTIVATION = t.Flag ? Types.ActivationType.BiSigmoid : Types.ActivationType.Sigmoid;
             this.TableOfLables = labels;
             FitOutDomain(TableOfLables.Length);
         }

@@ -30,6 +30,7 @@ namespace Magpie.AbstractMachines
         double[] SerializeOutDomains();
         void SetDomains(double[] inputDomains, double[] outputDomains);
         int Iteration { get; }
+        Types.ActivationType ACTIVATION { get; set; }
         void Teach(int iteration, double[][] X, double[][] Y);
         void Teach(double threshold, double[][] X, double[][] Y);
 

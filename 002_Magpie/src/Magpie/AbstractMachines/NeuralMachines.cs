@@ -21,7 +21,7 @@ namespace Magpie.AbstractMachines
     public abstract class NeuralMachines<T> : INeuralMachine where T : Network
     {
         private Interval[] InputDomains = Array.Empty<Interval>();
-        protected Types.ActivationType ACTIVATION;
+        public Types.ActivationType ACTIVATION { get; set; }
         private Interval[] OutputDomains = Array.Empty<Interval>();
         protected internal T Kernel;
         public double Loss { get; protected set; } = double.PositiveInfinity;

@@ -84,11 +84,14 @@ public class GH_Machine : GH_Goo<IMachine>
                     var net = Create(Model, Val, I, O, L, tuningA, tuningR);
                     var iter = 0;
                     var loss = 0.0;
-                    // Iteration and loss are optional, so files without them still load, with the
-                    // machine's defaults.
+                    // Iteration, loss and activation are optional, so files without them still
+                    // load, with the machine's defaults.
                     if (reader.TryGetInt32("iter", ref iter)
                         && reader.TryGetDouble("loss", ref loss))
                         net.SetProcess(iter, loss);
+                    var activation = 0;
+                    if (reader.TryGetInt32("activation", ref activation))
+                        net.ACTIVATION = (ActivationType)activation;
                     Value = net;
                 }
                     break;
@@ -119,6 +122,7 @@ public class GH_Machine : GH_Goo<IMachine>
             var M = Value as INeuralMachine;
             writer.SetInt32("iter", M.Iteration);
             writer.SetDouble("loss", M.Loss);
+            writer.SetInt32("activation", (int)M.ACTIVATION);
             switch (Model)
             {
                 case Vanilla:

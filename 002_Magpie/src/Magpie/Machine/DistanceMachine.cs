@@ -111,7 +111,7 @@ namespace Magpie.Machine
 
         public double[] Evaluate(double x, double y, int N, out double[] dist)
         { 
-            var proximity = new Node2Proximity(new Node2(x, y), 0, N);
+            var proximity = new Node2Proximity(new Node2(x, y), -1, N);
             Tree.SolveProximity(proximity);
             dist = proximity.DistanceList.Fit().
                 Select(d => d == 0 ? int.MaxValue : 1 / (d * d)).

@@ -50,7 +50,7 @@ namespace Magpie.Components.Machines
             var preX = preXtree.ToMatrix();
 
             // every machine param
-            if (IsNewMachine(dim, preX.Length, Tuner.GetHashCode()))
+            if (IsNewMachine(dim, preX[0].Length, Tuner.GetHashCode()))
                 Machine = BoltzmanMachine.Create(preX, dim, Tuner);
             else Machine.Teach(Tuner.Iteration, preX);
 

@@ -58,7 +58,7 @@ namespace Magpie.Components.Machines
                 if (preX == null) return;
                 // classifier inialization
 
-                if (IsNewMachine(Tuner.GetHashCode(), preX[0][0].Length, preX.Length))
+                if (IsNewMachine(Tuner.GetHashCode(), preX[0][0].Length, preX.Length, hid))
                     Machine = ClassifierMachine.Create(preX, hid,Tuner);
                 else Machine.Teach(Tuner.Iteration, preX);
             }
@@ -73,7 +73,7 @@ namespace Magpie.Components.Machines
                 }
                 // lenth of second digit of preX
                 // maximum lenth is the lenth of labels
-                if (IsNewMachine(Tuner.GetHashCode(), preX[0].Length))
+                if (IsNewMachine(Tuner.GetHashCode(), preX[0].Length, hid))
                     Machine = ClassifierMachine.Create(preX, yList, hid,Tuner);
                 else Machine.Teach(Tuner.Iteration, preX, yList);
             }

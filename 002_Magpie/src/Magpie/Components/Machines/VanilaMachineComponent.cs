@@ -62,9 +62,9 @@ namespace Magpie.Components.Machines
             var temp = 0;
 
             DA.GetData("ActivationFunction", ref temp);
-            // The modulo by Identity keeps the index below Identity, so Identity itself is never
-            // chosen. With Identity = 7, an input of 9 gives 2, which is Sigmoid.
-            var ACTIVATION = (ActivationType)(temp % (int)ActivationType.Identity);
+            // The modulo by Identity + 1 wraps any index onto the eight activations. An input of 9
+            // gives 1, which is Bernouli.
+            var ACTIVATION = (ActivationType)(temp % ((int)ActivationType.Identity + 1));
 
             DA.GetData("LearnerType", ref temp);
             // The modulo by Evolutionary + 1 wraps any index onto the five learners. An input of 6

@@ -178,11 +178,11 @@ namespace Magpie.Components.Tools
             {
                 case TuningType.Levenberg_Marquardt:
                     if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 20;
-                    // Any Levenberg iteration count above 200 is set to 2, not clamped to 200.
+                    // Any Levenberg iteration count above 200 is clamped to 200.
                     if (mainIndex > 200)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Levenberg's iteration must be not above 200");
-                        mainIndex = 2;
+                        mainIndex = 200;
                     }
                     // α and β are passed through the momentum and decay slots of TuningData.
                     if (!DA.GetData("α", ref momentum)) momentum = 0;
