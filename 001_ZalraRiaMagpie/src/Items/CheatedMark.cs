@@ -24,7 +24,7 @@ namespace ZalraRia.Magpie.Items
             return cheated || (active && stored == 1);
         }
 
-        // Returns the value to write, or null to ensure the key is absent.
+        // Returns the value to write, or null to leave the stored value as it is.
         // Non-cheated items are intentionally never stamped with 0: the key's
         // absence is the truthful value.
         public static int? OnSave(bool active, bool cheated, int stored)
