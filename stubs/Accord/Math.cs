@@ -9,11 +9,10 @@ namespace Accord.Math
 {
     public static class Jagged
     {
-        public static double[][] OneHot(int[] indices)
-        {
-            var columns = indices.Max() + 1;
-            return indices.Select(i => { var row = new double[columns]; row[i] = 1; return row; }).ToArray();
-        }
+        public static double[][] OneHot(int[] indices) => OneHot(indices, indices.Max() + 1);
+
+        public static double[][] OneHot(int[] indices, int columns)
+            => indices.Select(i => { var row = new double[columns]; row[i] = 1; return row; }).ToArray();
     }
 
     public static class Matrix

@@ -115,6 +115,17 @@ namespace Magpie.Tests
         }
 
         [Theory]
+        [InlineData("{0} 0 0 | 0 1", "a a", "a b", "4000")]
+        [InlineData("{0} 0 0 | 0 1 | 5 5 | 5 6", "a a c c", "a c", "2000")]
+        public void LiveClassifierKeepsItsTableForKnownLabelsAndIsRebuiltForANewOne(string x, string labels, string table, string iteration)
+        {
+            var output = Run($"{Machines["classifier"].Lines}\nplace r Report\nwire x.0 r.0\nsolve\nset x.X {x}\nset x.Labels {labels}\nsolve\nprint x\nprint x.T\nprint r.Iteration");
+            Assert.Empty(output.Lines("x error:"));
+            Assert.Equal(table, output.Of("x.T {0}"));
+            Assert.Equal(iteration, output.Of("r.Iteration {0}"));
+        }
+
+        [Theory]
         [InlineData("2 3", 2, 3)]
         [InlineData("3", 3, 3)]
         public void ClusteringTakesOneCountADataSetOnlyWhenTheCountsMatchTheDataSets(string counts, int first, int second)

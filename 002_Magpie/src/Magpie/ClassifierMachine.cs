@@ -80,7 +80,7 @@ namespace Magpie
 
         public void Teach(int iteration, double[][] data, IEnumerable<string> labelstags)
         {
-            double[][] output = Jagged.OneHot(labelstags.Select(i => this.TableOfLables.IndexOf(i)).ToArray());
+            double[][] output = Jagged.OneHot(labelstags.Select(i => this.TableOfLables.IndexOf(i)).ToArray(), TableOfLables.Length);
             this.Teach(iteration, data, output);
         }
 

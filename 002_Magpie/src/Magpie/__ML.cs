@@ -289,7 +289,7 @@ namespace Magpie
             int hiddenNeurons,
             int seed, int iteration, double alpha
             )
-            : this(input[0].Length, hiddenNeurons, lables.Distinct().Count(), seed, alpha)
+            : this(input[0].Length, hiddenNeurons, lables.Max() + 1, seed, alpha)
         {
             var Y = Jagged.OneHot(lables);
             FitInDomain(input);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
@@ -59,7 +60,7 @@ internal class ClassificationComponent : NeuralComponents<ClassifierMachine>
             var xMatrix = xTree.To3Matrix();
             if (xMatrix == null) return;
 
-            if (IsNewMachine(tune.GetHashCode(), xMatrix[0][0].Length, xMatrix.Length))
+            if (IsNewMachine(tune.GetHashCode(), xMatrix[0][0].Length, xMatrix.Length, number))
                 Machine = ClassifierMachine.Create(xMatrix, number, tune);
             else
                 Machine.Teach(tune.Iteration, xMatrix);
@@ -73,7 +74,7 @@ internal class ClassificationComponent : NeuralComponents<ClassifierMachine>
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Make sure the labels have the same number of data points!!");
                 return;
             }
-            if (IsNewMachine(tune.GetHashCode(), data[0].Length))
+            if (IsNewMachine(tune.GetHashCode(), data[0].Length, number) || labels.Except(Machine.TableOfLables).Any())
                 Machine = ClassifierMachine.Create(data, labels, number, tune);
             else
                 Machine.Teach(tune.Iteration, data, labels);

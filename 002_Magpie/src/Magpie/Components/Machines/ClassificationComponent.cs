@@ -3,6 +3,7 @@ using System;
 using System.Drawing;
 using Magpie.Properties;
 using System.Collections.Generic;
+using System.Linq;
 using Magpie.Kernel;
 using Magpie.Machine;
 using Grasshopper.Kernel.Types;
@@ -73,7 +74,7 @@ namespace Magpie.Components.Machines
                 }
                 // lenth of second digit of preX
                 // maximum lenth is the lenth of labels
-                if (IsNewMachine(Tuner.GetHashCode(), preX[0].Length, hid))
+                if (IsNewMachine(Tuner.GetHashCode(), preX[0].Length, hid) || yList.Except(Machine.TableOfLables).Any())
                     Machine = ClassifierMachine.Create(preX, yList, hid,Tuner);
                 else Machine.Teach(Tuner.Iteration, preX, yList);
             }
