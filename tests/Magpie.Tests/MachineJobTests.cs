@@ -230,10 +230,14 @@ namespace Magpie.Tests
                 place u Extra Trainer
                 set u.E
                 set u.T 0.005
-                {{string.Concat("vwtu".Select(o => $"set {o}.X {{0}} 0 | 0.5 | 1\nset {o}.Y {{0}} 0 | 0.25 | 1\n"))}}
-                {{string.Concat("vw".Select(o => $"set {o}.Activation Sigmoid\nset {o}.Learner \"Back Propagation\"\n"))}}
+                place y Vanilla Machine
+                place s Extra Trainer
+                set s.T 1
+                {{string.Concat("vwtuys".Select(o => $"set {o}.X {{0}} 0 | 0.5 | 1\nset {o}.Y {{0}} 0 | 0.25 | 1\n"))}}
+                {{string.Concat("vwy".Select(o => $"set {o}.Activation Sigmoid\nset {o}.Learner \"Back Propagation\"\n"))}}
                 wire v.0 t.0
                 wire w.0 u.0
+                wire y.0 s.0
                 place g Clustering Machine
                 set g.X {0} 0 0 | 5 5
                 place z Extra Trainer
@@ -243,16 +247,20 @@ namespace Magpie.Tests
                 wire t.0 r.0
                 place q Report
                 wire u.0 q.0
+                place p Report
+                wire s.0 p.0
                 solve
                 print r.Iteration
                 print q.Iteration
                 print q.Loss
+                print p.Iteration
                 print z
                 print z.0
                 """);
             Assert.Equal("2007", output.Of("r.Iteration {0}"));
             Assert.True(int.Parse(output.Of("q.Iteration {0}")) > 2000);
             Assert.InRange(output.Numbers("q.Loss {0}")[0], 0, 0.005);
+            Assert.Equal("2000", output.Of("p.Iteration {0}"));
             Assert.Equal("The given machine is not a re-trainable type.", output.Of("z warning:"));
             Assert.Equal("empty", output.Of("z.0"));
         }

@@ -43,7 +43,7 @@ namespace Magpie
             pManager.AddParameter(new GH.Param_Machine());
             pManager.AddNumberParameter("Input", "X", "Input Data to train (X)", GH_ParamAccess.tree);
             pManager.AddNumberParameter("Output", "Y", "Output Data to train (Y)", GH_ParamAccess.tree);
-            pManager.AddIntegerParameter("Epoch", "E", "(Optional) The number of epochs to train", GH_ParamAccess.item, 300);
+            pManager.AddIntegerParameter("Epoch", "E", "(Optional) The number of epochs to train", GH_ParamAccess.item);
             pManager.AddNumberParameter("Threshold", "T", "(Optional) The threshold for train.\nThis forces the component to continuously iterate until reaching the given threshold", GH_ParamAccess.item, .001);
             pManager[2].Optional = true;
             pManager[3].Optional = true;
