@@ -50,7 +50,7 @@ namespace Magpie
 
             var data = xData.ToMatrix();
 
-            if (IsNewMachine(dim, data.Length, tune.GetHashCode()))
+            if (IsNewMachine(dim, data[0].Length, tune.GetHashCode()))
                 Machine = BoltzmanMachine.Create(data, dim, tune);
            else
                Machine.Teach(tune.Iteration, data);

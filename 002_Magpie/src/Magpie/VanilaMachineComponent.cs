@@ -59,7 +59,7 @@ namespace Magpie
         {
             int method=0;
             DA.GetData("ActivationFunction", ref method);
-            var aType = (ActivationType)(method % 7);
+            var aType = (ActivationType)(method % ((int)ActivationType.Identity + 1));
             DA.GetData("LearnerType", ref method);
             var lType = (LearnerType)(method % 5);
 

@@ -49,7 +49,7 @@ namespace Magpie.Components
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
             pManager.AddIntegerParameter("Seed", "", "Random Seed",GH_ParamAccess.item);
-            pManager.AddIntegerParameter("Iteration", "", "", GH_ParamAccess.item,200);
+            pManager.AddIntegerParameter("Iteration", "", "", GH_ParamAccess.item);
             pManager.AddNumberParameter("LearningRate", "", "The value determines speed of learning.\nIt would be also equivalent the Levenberg's damping factor (lambda) ", GH_ParamAccess.item,0.1);
             pManager[1].Optional = true;
             pManager[0].Optional = true;

@@ -154,7 +154,7 @@ namespace Magpie.Components
                     if (num > 200)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Levenberg's iteration must be not above 200");
-                        num = 2;
+                        num = 200;
                     }
                     if (!DA.GetData("α", ref momentum)) momentum = 0;
                     if (!DA.GetData("β", ref decay)) decay = 1;
