@@ -41,7 +41,7 @@ namespace Magpie
 
         public override bool Read(GH_IO.Serialization.GH_IReader reader)
         {
-            reader.GetInt32("type");
+            Type = (NType)reader.GetInt32("type");
 
             return base.Read(reader);
         }
@@ -60,7 +60,7 @@ namespace Magpie
 
         public override string ToString()
         {
-            return $"{m_value.Model}\n[{m_value.ITERATION}]  {m_value.LOSS}";
+            return m_value == null ? TypeName : $"{m_value.Model}\n[{m_value.ITERATION}]  {m_value.LOSS}";
         }
         public override bool IsValid => !(m_value == default);
 

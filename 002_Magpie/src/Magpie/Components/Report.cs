@@ -36,7 +36,7 @@ namespace Magpie.Components
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             IMachine machine = null;
-            DA.GetData(0, ref machine);
+            if (!DA.GetData(0, ref machine)) return;
             DA.SetDataList(0, machine.GetReport());
             DA.SetData(1, machine.Loss);
             DA.SetData(2, (machine as INeuralMachine)?.Iteration??0);

@@ -104,8 +104,5 @@ public class GH_Tuner : GH_Goo<TuningData>
     public override string ToString()
         => Value.ToString();
 
-    /// <summary>
-    /// Always reports invalid, whatever Value holds.
-    /// </summary>
-    public override bool IsValid => false;
+    public override bool IsValid => Value is not null;
 }

@@ -28,8 +28,7 @@ namespace Magpie.Components.Tools
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             IMachine machine = null;
-            DA.GetData(0, ref machine);
-            // Assumes a machine is connected; a null input reaches GetReport unchecked.
+            if (!DA.GetData(0, ref machine)) return;
             DA.SetDataList(0, machine.GetReport());
             DA.SetData(1, machine.Loss);
             // Machines that are not neural report an iteration count of 0.
