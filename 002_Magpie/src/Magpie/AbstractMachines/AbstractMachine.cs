@@ -11,7 +11,7 @@ namespace Magpie.AbstractMachines
 {
     public abstract class MagpieMachine<T> : INeuralMachine, IMachine where T : Network
     {
-        protected ActivationType ACTIVATION;
+        public ActivationType ACTIVATION { get; set; }
         protected internal T Machine;
         public double Loss { get; private set; } = double.PositiveInfinity;
         private Interval[] InputDomains = new Interval[0], OutputDomains = new Interval[0];
@@ -19,6 +19,9 @@ namespace Magpie.AbstractMachines
         public abstract string Description { get; }
 
         public abstract ComputeResult Compute(double[] x);
+        Func<double[], double[]> IMachine.Compute => x => Compute(x).Tensor;
+        public abstract string MethodName { get; }
+        public abstract void SelectComputationMethod(int size);
 
         public abstract double TeachEpoch(double[][] x, double[][] y);
 
