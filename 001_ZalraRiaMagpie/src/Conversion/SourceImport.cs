@@ -41,7 +41,7 @@ namespace ZalraRia.Magpie.Conversion
         {
             switch (source)
             {
-                case ImportSource.SwiftPickup: return "user.swiftpickup.cfg";
+                case ImportSource.SwiftPickup: return StepAside.ModuleStepAside.SwiftPickupConfigFile;
                 case ImportSource.FloatingItems: return StepAside.ModuleStepAside.FloatingItemsGuid + ".cfg";
                 case ImportSource.LegacyFloatingItems: return StepAside.ModuleStepAside.LegacyFloatingItemsGuid + ".cfg";
                 default: throw new ArgumentOutOfRangeException(nameof(source));
@@ -52,7 +52,7 @@ namespace ZalraRia.Magpie.Conversion
         {
             switch (source)
             {
-                case ImportSource.SwiftPickup: return "user.swiftpickup";
+                case ImportSource.SwiftPickup: return StepAside.ModuleStepAside.SwiftPickupGuid;
                 case ImportSource.FloatingItems: return StepAside.ModuleStepAside.FloatingItemsGuid;
                 case ImportSource.LegacyFloatingItems: return StepAside.ModuleStepAside.LegacyFloatingItemsGuid;
                 default: throw new ArgumentOutOfRangeException(nameof(source));
@@ -111,7 +111,7 @@ namespace ZalraRia.Magpie.Conversion
                 var split = line.IndexOf('=');
                 if (split <= 0) { notes.Add("Skipped unrecognized source line."); continue; }
                 var key = section + "." + line.Substring(0, split).Trim();
-                var raw_value = line.Substring(split + 1).Trim();
+                var rawValue = line.Substring(split + 1).Trim();
                 var setting = Setting(source, key);
                 if (setting == null) { notes.Add("Skipped unknown key: " + key); continue; }
                 if (values.ContainsKey(setting.Id))
@@ -120,18 +120,18 @@ namespace ZalraRia.Magpie.Conversion
                 object value;
                 if (setting.Default is bool)
                 {
-                    if (!bool.TryParse(raw_value, out var parsed))
+                    if (!bool.TryParse(rawValue, out var parsed))
                         throw new FormatException("Invalid boolean: " + key);
                     value = parsed;
                 }
                 else if (setting.Default is int)
                 {
-                    if (!long.TryParse(raw_value, NumberStyles.Integer,
+                    if (!long.TryParse(rawValue, NumberStyles.Integer,
                             CultureInfo.InvariantCulture, out var parsed))
                         throw new FormatException("Invalid integer: " + key);
                     var clamped = (int)Math.Max(
                         setting.Minimum.Value,
-                        Math.Min(setting.Maximum.Value, (double)parsed));
+                        Math.Min(setting.Maximum.Value, parsed));
                     if (clamped != parsed)
                         notes.Add("Clamped " + key + " to " +
                             clamped.ToString(CultureInfo.InvariantCulture));
@@ -139,28 +139,28 @@ namespace ZalraRia.Magpie.Conversion
                 }
                 else if (setting.Default is float)
                 {
-                    if (!double.TryParse(raw_value, NumberStyles.Float,
+                    if (!double.TryParse(rawValue, NumberStyles.Float,
                             CultureInfo.InvariantCulture, out var parsed) ||
                         double.IsNaN(parsed) || double.IsInfinity(parsed))
                         throw new FormatException("Invalid finite number: " + key);
                     var clamped = (float)Math.Max(
-                        (double)setting.Minimum.Value,
-                        Math.Min((double)setting.Maximum.Value, parsed));
-                    if (parsed < (double)setting.Minimum.Value ||
-                        parsed > (double)setting.Maximum.Value)
+                        setting.Minimum.Value,
+                        Math.Min(setting.Maximum.Value, parsed));
+                    if (parsed < setting.Minimum.Value ||
+                        parsed > setting.Maximum.Value)
                         notes.Add("Clamped " + key + " to " +
                             clamped.ToString("R", CultureInfo.InvariantCulture));
                     value = clamped;
                 }
                 else if (setting == MagpieSettings.PickupToggleKey &&
-                    string.Equals(raw_value, MeadworksMenuKey, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(rawValue, MeadworksMenuKey, StringComparison.OrdinalIgnoreCase))
                 {
                     value = "";
                     notes.Add("Pickup Toggle Key left unbound: F8 is the Meadworks menu key.");
                 }
                 else
                 {
-                    value = raw_value;
+                    value = rawValue;
                 }
 
                 values.Add(setting.Id, value);

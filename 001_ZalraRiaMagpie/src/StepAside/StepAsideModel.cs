@@ -11,9 +11,9 @@ public readonly struct ModuleSource(string guid, string name)
 
 public static class ModuleStepAside
 {
-    private static readonly ModuleSource Swift = new("user.swiftpickup", "SwiftPickup");
-    private static readonly ModuleSource Floating = new("com.modmaker.valheim.floatingitems", "FloatingItems");
-    private static readonly ModuleSource FloatingLegacy = new("com.oldmaker.valheim.floatingitems", "FloatingItems");
+    private static readonly ModuleSource Swift = new(SwiftPickupGuid, "SwiftPickup");
+    private static readonly ModuleSource Floating = new(FloatingItemsGuid, "FloatingItems");
+    private static readonly ModuleSource FloatingLegacy = new(LegacyFloatingItemsGuid, "FloatingItems");
 
     public const string SwiftPickupGuid = "user.swiftpickup";
     public const string FloatingItemsGuid = "com.modmaker.valheim.floatingitems";
