@@ -12,6 +12,7 @@ using ZalraRia.Magpie.Conversion;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Runtime.Settings;
+using ZalraRia.Magpie.Text;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Magpie.Runtime;
@@ -30,11 +31,10 @@ internal sealed class MagpieImport : IDisposable
         this.config = config; this.settings = settings;
         try
         {
-            foreach (ImportSource candidate in Enum.GetValues(typeof(ImportSource)))
+            foreach (ImportSource source in Enum.GetValues(typeof(ImportSource)))
             {
-                ImportSource source = candidate;
                 registrations.Add(CyribexConversion.Register(new ConversionRegistration("magpie." + source.ToString().ToLowerInvariant(),
-                    "com.cyribex.magpie", SourceImport.SourceId(source), source.ToString(),
+                    Plugin.Guid, SourceImport.SourceId(source), source.ToString(),
                     () => !disposed && CruciblePlugin.IsReady && CruciblePlugin.Session.IsAuthority && File.Exists(SourcePath(source)),
                     () => Preview(source),
                     (document, resolutions, backup) => Apply(document as ImportPlan ?? throw new ArgumentException("Wrong Magpie preview."), backup))));
@@ -108,7 +108,7 @@ internal sealed class MagpieImport : IDisposable
         {
             SettingSpec setting = MagpieSettings.All.Single(setting => setting.Id == pair.Key);
             ConfigEntryBase entry = settings.Entry(setting);
-            if (!CyribexConfig.TryGetMetadata(entry, out ConfigEntryMetadata metadata) || metadata.ProductId != "com.cyribex.magpie" ||
+            if (!CyribexConfig.TryGetMetadata(entry, out ConfigEntryMetadata metadata) || metadata.ProductId != Plugin.Guid ||
                 (requirePermission && (!metadata.Decision.Allowed || metadata.Decision.RequiresServerAmendment || settings.IsLocked(setting))))
                 throw new InvalidOperationException("Import setting is blocked: " + pair.Key);
             object typed = setting.Shortcut ? KeyboardShortcut.Deserialize((string)pair.Value) : pair.Value;
@@ -125,20 +125,20 @@ internal sealed class MagpieImport : IDisposable
         if (!backup || !previews.TryGetValue(plan, out Snapshot snapshot)) throw new InvalidOperationException("Current preview and backup required.");
         Admission(plan, snapshot);
         Dictionary<string, object> values = Values(plan, out List<ConfigEntryBase> entries);
-        if (entries.Count == 0) return string.Format(CultureInfo.CurrentCulture, MagpieText.Text("import_done"), 0);
+        if (entries.Count == 0) return string.Format(CultureInfo.CurrentCulture, MagpieText.Text(MagpieTextKeys.ImportDone), 0);
         IConversionTarget target = CyribexConversion.Target(config); bool savedLocally = false;
         ConfigAmendResult result;
         try
         {
-            result = CyribexConfig.AmendBatch("com.cyribex.magpie", entries, () =>
+            result = CyribexConfig.AmendBatch(Plugin.Guid, entries, () =>
             {
                 Admission(plan, snapshot); Values(plan, out _, true); target.Backup(); target.WriteAtomic(values);
                 savedLocally = true; snapshot.Consumed = true;
             }, "Magpie import");
         }
-        catch (Exception ex) when (savedLocally) { throw new IOException(MagpieText.Text("import_sync_incomplete"), ex); }
+        catch (Exception ex) when (savedLocally) { throw new IOException(MagpieText.Text(MagpieTextKeys.ImportSyncIncomplete), ex); }
         if (!result.Applied) throw new InvalidOperationException("Magpie import was refused before writing.");
-        return string.Format(CultureInfo.CurrentCulture, MagpieText.Text("import_done"), values.Count);
+        return string.Format(CultureInfo.CurrentCulture, MagpieText.Text(MagpieTextKeys.ImportDone), values.Count);
     }
 
     public void Dispose()

@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.StepAside;
+using ZalraRia.Magpie.Text;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Magpie.Runtime.Settings;
 
@@ -42,8 +43,8 @@ internal static class MagpieRuntime
             ModuleSource? source = ModuleStepAside.InstalledSource(module, current, merge);
             if (source is not { } moduleSource) continue;
             yielding |= module;
-            CyribexStepAside.ReportModule("com.cyribex.magpie", ModuleStepAside.ModuleId(module),
-                new SourceMod(moduleSource.Guid, moduleSource.Name), "magpie", ModuleStepAside.TextKey(module));
+            CyribexStepAside.ReportModule(Plugin.Guid, ModuleStepAside.ModuleId(module),
+                new SourceMod(moduleSource.Guid, moduleSource.Name), MagpieTextKeys.Namespace, ModuleStepAside.TextKey(module));
         }
 
         SteppedAside = yielding;
@@ -54,7 +55,7 @@ internal static class MagpieRuntime
 
     public static bool ProductOn => Plugin.Ready && Settings is not null &&
         Settings.Flag(MagpieSettings.Enabled) &&
-        CyribexAuthority.ProductActive("com.cyribex.magpie", out _);
+        CyribexAuthority.ProductActive(Plugin.Guid, out _);
 
     public static bool ModuleOn(MagpieModule module)
     {
@@ -71,17 +72,17 @@ internal static class MagpieRuntime
 
     private static string NameKey(MagpieModule module) => module switch
     {
-        MagpieModule.Pickup => "module_pickup",
-        MagpieModule.Merge => "module_merge",
-        MagpieModule.Float => "module_float",
-        _ => "module_loot"
+        MagpieModule.Pickup => MagpieTextKeys.ModulePickup,
+        MagpieModule.Merge => MagpieTextKeys.ModuleMerge,
+        MagpieModule.Float => MagpieTextKeys.ModuleFloat,
+        _ => MagpieTextKeys.ModuleLoot
     };
 
     private static string ReadSwiftPickupConfig()
     {
         try
         {
-            string path = System.IO.Path.Combine(Paths.ConfigPath, "user.swiftpickup.cfg");
+            string path = System.IO.Path.Combine(Paths.ConfigPath, ModuleStepAside.SwiftPickupConfigFile);
             return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : null;
         }
         catch (System.Exception ex) { Log?.Debug("SwiftPickup config not readable: " + ex.Message); return null; }
@@ -101,7 +102,7 @@ internal static class MagpieText
             using var stream = asm.GetManifestResourceStream("Magpie.localization." + code + ".json");
             if (stream is not null) using (var reader = new System.IO.StreamReader(stream)) values.Add(code, reader.ReadToEnd());
         }
-        catalog = CyribexTranslations.Register(metadata, new ProductTranslations("magpie", values), null, log);
+        catalog = CyribexTranslations.Register(metadata, new ProductTranslations(MagpieTextKeys.Namespace, values), null, log);
     }
 
     public static string Text(string key) => catalog?.Text(key) ?? key;

@@ -23,7 +23,7 @@ namespace ZalraRia.Magpie.Runtime.Loot
 
         /// <summary>
         /// Builds the mask from the step-aside module list, keeping only the auto-pickup,
-        /// stack-size and loot-multiplier modules that are on; with none on it passes None.
+        /// merge and loot-multiplier modules that are on; with none on it passes None.
         /// </summary>
         public static bool Active()
         {

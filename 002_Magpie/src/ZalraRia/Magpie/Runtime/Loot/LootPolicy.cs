@@ -173,8 +173,8 @@ namespace ZalraRia.Magpie.Runtime.Loot
                 return amount;
 
             var config = MagpieRuntime.Settings;
-            if (config == null || ((int)config.Get<LootSources>(MagpieSettings.LootSources)
-                    & (int)LootSources.Creatures) == 0)
+            if (config == null || (config.Get<LootSources>(MagpieSettings.LootSources)
+                    & LootSources.Creatures) == 0)
                 return amount;
             if (data.m_shared.m_maxStackSize <= 1)
                 return amount;

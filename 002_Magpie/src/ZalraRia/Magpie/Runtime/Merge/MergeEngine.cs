@@ -54,7 +54,7 @@ namespace ZalraRia.Magpie.Runtime.Merge
             }
 
             nextScan = now + settings.Get(MagpieSettings.MergeScanInterval);
-            MergeSettings plan = new MergeSettings(
+            MergeSettings mergeSettings = new MergeSettings(
                 settings.Get(MagpieSettings.MergeRadius),
                 settings.Get(MagpieSettings.MergeMinCount),
                 settings.Get(MagpieSettings.MaxMergesPerScan),
@@ -63,8 +63,8 @@ namespace ZalraRia.Magpie.Runtime.Merge
 
             double world = ZNet.instance.GetTimeSeconds();
             Collect();
-            Reconcile(world, plan);
-            foreach (MergePlan merge in MergePlanner.Plan(Ground, plan, world, NewNonce))
+            Reconcile(world, mergeSettings);
+            foreach (MergePlan merge in MergePlanner.Plan(Ground, mergeSettings, world, NewNonce))
             {
                 Execute(merge);
             }
@@ -212,11 +212,11 @@ namespace ZalraRia.Magpie.Runtime.Merge
                 MagpieRuntime.Log?.Verbose("Merge phase 2 deferred: ownership changed; reconcile decides.");
                 return;
             }
-            string outline = intent.WithPhase2Saved().Format();
+            string savedIntent = intent.WithPhase2Saved().Format();
 
             if (plan.DestroysSource)
             {
-                targetZdo.Set("magpie.merge_in", outline);
+                targetZdo.Set("magpie.merge_in", savedIntent);
                 target.Save();
                 ZNetScene.instance.Destroy(source.gameObject);
             }
@@ -224,7 +224,7 @@ namespace ZalraRia.Magpie.Runtime.Merge
             {
                 source.m_itemData.m_stack = plan.SourceStackAfter;
                 sourceZdo.Set("magpie.merge_out", MergeIntent.AppendNonce(sourceZdo.GetString("magpie.merge_out", ""), plan.Nonce));
-                targetZdo.Set("magpie.merge_in", outline);
+                targetZdo.Set("magpie.merge_in", savedIntent);
                 source.Save();
                 target.Save();
             }

@@ -6,6 +6,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using ZalraRia.Magpie.Config;
 using ZalraRia.Magpie.Loot;
+using ZalraRia.Magpie.Text;
 using ZalraRia.Cyribex.Crucible;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -100,7 +101,7 @@ namespace ZalraRia.Magpie.Runtime.Settings
             ConfigEntry<int> entry = Entry<int>(MagpieSettings.LootMultiplier);
             if (MagpieSettings.LootMultiplier.Clamp(entry.Value) <= 1) return 1;
             bool blocked = CyribexBlockedOptions.TryUse(
-                Plugin.Guid, entry.Definition.Key, ConfigScope.Server, MagpieText.Text("loot_multiplier"), true);
+                Plugin.Guid, entry.Definition.Key, ConfigScope.Server, MagpieText.Text(MagpieTextKeys.LootMultiplier), true);
             return LootPolicy.EffectiveMultiplier(Get<int>(MagpieSettings.LootMultiplier), blocked);
         }
 
