@@ -70,7 +70,7 @@ namespace Magpie
 
         public override void Teach(int iteration, double[][] X, double[][] Y)
         {
-            X = NormalizeIn(X); Y = ExpandOut(Y);
+            X = NormalizeIn(X); Y = NormalizeOut(Y);
             for (int i = 0; i < iteration; i++)
             {
                 ++Iteration;

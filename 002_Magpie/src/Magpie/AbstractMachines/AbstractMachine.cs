@@ -67,7 +67,7 @@ namespace Magpie.AbstractMachines
             this.OutputDomains = Enumerable.Range(0, n).Select(i => new Interval(0, 1)).ToArray();
         }
 
-        private double[][] ExpandOut(double[][] x) { return Utilities.Normalize(OutputDomains, x); }
+        private double[][] NormalizeOut(double[][] x) { return Utilities.Normalize(OutputDomains, x); }
         protected double[] ExpandOut(double[] Y) { return Y.Select((f, i) => OutputDomains[i].ParameterAt(f)).ToArray(); }
 
         protected double[] NormalizeIn(double[] X) { return Utilities.Normalize(InputDomains, X); }
@@ -82,7 +82,7 @@ namespace Magpie.AbstractMachines
         {
             int overflow = 0;
             X = NormalizeIn(X);
-            if (Y != null) Y = ExpandOut(Y);
+            if (Y != null) Y = NormalizeOut(Y);
             while (Loss > threshold && overflow < 100000)
             {
                 overflow++;
@@ -93,7 +93,7 @@ namespace Magpie.AbstractMachines
         public void Teach(int iteration, double[][] X, double[][] Y)
         {
             X = NormalizeIn(X);
-            if (Y != null) Y = ExpandOut(Y);
+            if (Y != null) Y = NormalizeOut(Y);
             for (int i = 0; i < iteration; i++)
             {
                 this.Iteration++;

@@ -91,11 +91,7 @@ namespace Magpie.AbstractMachines
             => OutputDomains =
                 Enumerable.Range(0, n).Select(i => new Interval(0, 1)).ToArray();
 
-        /// <summary>
-        /// Despite its name, this maps values into the fitted output domains (normalises them), not
-        /// out of them.
-        /// </summary>
-        protected double[][] ExpandOut(double[][] x)
+        protected double[][] NormalizeOut(double[][] x)
             => Utilities.Normalize(OutputDomains, x);
 
         protected double[] ExpandOut(double[] Y)
