@@ -32,7 +32,7 @@ namespace Magpie
             Generator.Seed = t.Seed;
             Kernel = new RestrictedBoltzmannMachine(new BernoulliFunction(t.Alpha), inputCount, dimension);
             ACTIVATION = Types.ActivationType.Bernouli;
-            Compute = ComputeDimension; ;
+            Compute = ComputeDimension;
             Teacher = new ContrastiveDivergenceLearning(Kernel)
             {
                 Momentum = t.A,

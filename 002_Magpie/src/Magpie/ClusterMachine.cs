@@ -37,7 +37,7 @@ namespace Magpie
                 case 1:
                     var gmm = new GaussianMixtureModel(k);
                     var GmmClusteres = gmm.Learn(data);
-                    var _mvd = gmm.ToMixtureDistribution();
+                    gmm.ToMixtureDistribution();
                     return new ClusterMachine(GmmClusteres)
                     {
                         Iteration = gmm.Iterations,

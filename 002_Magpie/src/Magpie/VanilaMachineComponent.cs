@@ -61,9 +61,9 @@ namespace Magpie
             DA.GetData("ActivationFunction", ref method);
             var aType = (ActivationType)(method % ((int)ActivationType.Identity + 1));
             DA.GetData("LearnerType", ref method);
-            var lType = (LearnerType)(method % 5);
+            var lType = (LearnerType)(method % ((int)LearnerType.Evolutionary + 1));
 
-            _model = new TuningMODEL(lType.Tunner(), aType.GetHashCode() < 5);
+            _model = new TuningMODEL(lType.Tunner(), (int)aType < (int)ActivationType.Linear);
 
             Message = $"{lType.ToString().Replace("_", "")} ← [{aType}] ";
 
@@ -83,7 +83,7 @@ namespace Magpie
 
             DA.GetData(5, ref tune);
 
-            if (IsNewMachine(tune.GetHashCode(), GenerateHash(hidden), x[0].Length, y[0].Length, aType.GetHashCode(), lType.GetHashCode()))
+            if (IsNewMachine(tune.GetHashCode(), GenerateHash(hidden), x[0].Length, y[0].Length, (int)aType, (int)lType))
                 Machine = VanillaMachine.Create(x, y, hidden, aType, tune);
             else
                 Machine.Teach(tune.Iteration, x, y);

@@ -56,7 +56,6 @@ namespace Magpie.Components
 
         private void RedefineInputs()
         {
-            var paramName = _model.TYPE.ToString();
             var itemnames = ParamNamesByType[_model.TYPE].ToList();
 
 

@@ -106,9 +106,7 @@ public class GH_Machine : GH_Goo<IMachine>
     public override bool Write(GH_IWriter writer)
     {
         var Model = Kernel.Utilities.GetModel(Value);
-        // The model is stored as its enum hash, which is its integer value, and Read casts it
-        // back.
-        writer.SetInt32("model", Model.GetHashCode());
+        writer.SetInt32("model", (int)Model);
         writer.SetByteArray("matrix", Value.SerializeMachine());
 
         // The meaning of "A" and "R" depends on the model. For Vanilla, A is the tuning type; for
@@ -127,8 +125,7 @@ public class GH_Machine : GH_Goo<IMachine>
             {
                 case Vanilla:
                 {
-                    tuningA = (Value as VanillaMachine).TuningModel
-                        .GetHashCode();
+                    tuningA = (int)(Value as VanillaMachine).TuningModel;
                     break;
                 }
                 case Classifier:

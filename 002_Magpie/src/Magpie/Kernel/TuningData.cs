@@ -26,7 +26,6 @@ namespace Magpie.Kernel
 	        Iteration = iteration;
 	        Seed = seed;
 	        LearningRate = learningRate;
-	        Iteration = iteration;
 	        Alpha = alpha;
 	        A = a;
 	        B = b;

@@ -75,7 +75,7 @@ namespace Magpie.Components.Machines
 
         protected override void BeforeSolveInstance()
         {
-            method = GetValue("method", (int)0);
+            method = GetValue("method", 0);
             // Any stored value other than 0 or 1 shows "NaN".
             Message = method switch { 0 => "K-Means", 1 => "Gaussian Mixture", _ => "NaN" };
         }

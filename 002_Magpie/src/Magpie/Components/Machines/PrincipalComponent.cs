@@ -100,10 +100,8 @@ namespace Magpie.Components.Machines
             var iter = 0;
             DA.SetData(iter++, pca, h);
             DA.SetDataTree(iter++, result.ToTree(path));
-            // This cast assumes PCAMachine.Machine holds an Accord PrincipalComponentAnalysis. If
-            // it holds anything else, the cast gives null and the member access throws.
-            DA.SetDataList(iter++, (pca.Machine as Accord.Statistics.Analysis.PrincipalComponentAnalysis).Means, h);
-            DA.SetDataTree(iter++, (pca.Machine as Accord.Statistics.Analysis.PrincipalComponentAnalysis).ComponentVectors.ToTree(path));
+            DA.SetDataList(iter++, pca.Machine.Means, h);
+            DA.SetDataTree(iter++, pca.Machine.ComponentVectors.ToTree(path));
             DA.SetDataList(iter++, pca.Proportions, h);
         }
 

@@ -72,7 +72,7 @@ namespace Magpie.Components.Machines
             var LEARNER = (LearnerType)(temp % ((int)LearnerType.Evolutionary + 1));
 
             // The flag is true only for activations declared before Linear in the enum.
-            _model = new TuningMODEL(LEARNER.Tunner(), (ACTIVATION.GetHashCode() < (int)ActivationType.Linear));
+            _model = new TuningMODEL(LEARNER.Tunner(), ((int)ACTIVATION < (int)ActivationType.Linear));
 
             Message = $"{LEARNER.ToString().Replace("_", "")} ← [{ACTIVATION}] ";
 
@@ -96,7 +96,7 @@ namespace Magpie.Components.Machines
             // A new machine is built whenever the tuning data, layer sizes, input or output width,
             // activation or learner changes. Otherwise the current machine gets tData.Iteration
             // more rounds of training on the same data.
-            if (IsNewMachine(new int[] { tData.GetHashCode(), Utilities.GenerateHash(layers), x[0].Length, y[0].Length, ACTIVATION.GetHashCode(), LEARNER.GetHashCode() }))
+            if (IsNewMachine(new int[] { tData.GetHashCode(), Utilities.GenerateHash(layers), x[0].Length, y[0].Length, (int)ACTIVATION, (int)LEARNER }))
                 this.Machine = VanillaMachine.Create(x, y, layers, ACTIVATION, tData);
             else
                 Machine.Teach(tData.Iteration, x, y);

@@ -79,7 +79,6 @@ namespace Magpie.Components.Tools
         /// </summary>
         void RedefineInputs()
         {
-            var TS = _model.TYPE.ToString();
             List<string> itemnames = ParamNamesByType[_model.TYPE].ToList();
             if (Model.ALPHA)
                 itemnames.Insert(0, "Alpha");
