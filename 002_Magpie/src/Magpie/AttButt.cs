@@ -31,19 +31,19 @@ namespace Magpie
         public bool Reset;
         private GH_SuperComponent Comp;
         private bool m_activate;
-        private readonly int loffset = 5;
-        private readonly int wwww = 22;
+        private readonly int buttonGap = 5;
+        private readonly int buttonHeight = 22;
         protected override void Layout()
         {
             base.Layout();
-            int LABELHEIGHT = wwww + loffset;
+            int LABELHEIGHT = buttonHeight + buttonGap;
             bound_base = Bounds;
             bound_this = bound_base;
             bound_this.Height = bound_base.Height + LABELHEIGHT;
             bound_this.Y -= LABELHEIGHT;
 
             ButtonBounds = Rectangle.Round(bound_this);
-            ButtonBounds.Height = wwww;
+            ButtonBounds.Height = buttonHeight;
             ButtonBounds.Y = (int)bound_base.Top - LABELHEIGHT;
             Bounds = bound_this;
         }
@@ -55,9 +55,9 @@ namespace Magpie
             if (channel != GH_CanvasChannel.Objects)
                 return;
 
-            GH_Capsule gH_Capsule = GH_Capsule.CreateTextCapsule(ButtonBounds, ButtonBounds, GH_Palette.Black, Comp.ButName, 3, this.m_activate ? 0 : 3);
-            gH_Capsule.Render(graphics, Selected, Owner.Locked, false);
-            gH_Capsule.Dispose();
+            GH_Capsule capsule = GH_Capsule.CreateTextCapsule(ButtonBounds, ButtonBounds, GH_Palette.Black, Comp.ButName, 3, this.m_activate ? 0 : 3);
+            capsule.Render(graphics, Selected, Owner.Locked, false);
+            capsule.Dispose();
 
             AttMethods.Addresetdisplay(this, channel, graphics, Reset);
         }

@@ -21,7 +21,7 @@ namespace Magpie
         private NeuralComponents<T> comp;
         private INeuralMachine machine;
         private float shift;
-        private RectangleF[] bok;
+        private RectangleF[] bullets;
         private PointF textpoint;
         private string text;
 
@@ -32,7 +32,7 @@ namespace Magpie
             rec0.Height += 3 * size.Width + 3;
             Bounds = rec0;
             PointF startpoint = new PointF(rec0.Left + 5, rec0.Bottom - 3 * size.Width - 3);
-            bok = Enumerable.Range(0, 3)
+            bullets = Enumerable.Range(0, 3)
                 .Select(i =>
                 {
                     startpoint.X += 5f;
@@ -51,7 +51,7 @@ namespace Magpie
             if (channel != GH_CanvasChannel.Objects || canvas.Viewport.Zoom <= 0.7f)
                 return;
             if (comp.IsLive)
-                foreach (var bullet in bok)
+                foreach (var bullet in bullets)
                     graphics.FillEllipse(BulletColor, bullet);
             if (canvas.Viewport.Zoom <= 1.2f)
                 return;

@@ -90,6 +90,6 @@ internal class KohonenComponent : NeuralComponents<DistanceMachine>
 
     public override Guid ComponentGuid => new("05FDA739-A77D-4027-9EC5-03FFE6C402E5");
 
-    private int bs(double[] i) => Machine.ComputeDistances(i).MinIndex();
+    private int BestMatchingUnit(double[] i) => Machine.ComputeDistances(i).MinIndex();
 
 }

@@ -83,7 +83,7 @@ namespace Magpie.Components
         IGH_Param paramFactory(paramsData a)
         {
             IGH_Param param;
-            switch (a.Timber)
+            switch (a.Type)
             {
                 case ParamType.NUM:
                     param = new Param_Number();
@@ -163,9 +163,9 @@ namespace Magpie.Components
             double alpha = 0.5;
             double momentum = 0;
             double decay = 0;
-            double f1 = 0;
+            double adjustment = 0;
 
-            bool jn = false;
+            bool jacobean = false;
             DA.GetData(0, ref seed);
             DA.GetData("LearningRate", ref lr);
             
@@ -174,8 +174,8 @@ namespace Magpie.Components
                 case TuningType.Classifier:
                     if (!DA.GetData("Iteration", ref iter)) { iter = 200; }
                     if (!DA.GetData("Alpha", ref alpha)) { alpha = 1; }
-                    if (!DA.GetData("BiPolarity", ref jn)) { jn = true; }
-                    if (!DA.GetData("Adjustment", ref f1)) { f1 = 0.1; }
+                    if (!DA.GetData("BiPolarity", ref jacobean)) { jacobean = true; }
+                    if (!DA.GetData("Adjustment", ref adjustment)) { adjustment = 0.1; }
                     break;
                 case TuningType.SOM:
                     if (!DA.GetData("Iteration", ref iter)) { iter = 2000; }
@@ -197,8 +197,8 @@ namespace Magpie.Components
                     if (!DA.GetData("Alpha", ref alpha)) { alpha = 1; }
                     if (!DA.GetData("α", ref momentum)) { momentum = 0; }
                     if (!DA.GetData("β", ref decay)) { decay = 1; }
-                    if (!DA.GetData("Adjustment", ref f1)) { f1 = 0.1; }
-                    if (!DA.GetData("Jacobean", ref jn)) { jn = true; }
+                    if (!DA.GetData("Adjustment", ref adjustment)) { adjustment = 0.1; }
+                    if (!DA.GetData("Jacobean", ref jacobean)) { jacobean = true; }
                     break;
                 case TuningType.Evolutionary:
                     if (!DA.GetData("Iteration", ref iter)) { iter = 1000; }
@@ -215,7 +215,7 @@ namespace Magpie.Components
                     break;
             }
 
-            DA.SetData(0, new TuningData(Model, iter, seed, lr, alpha, momentum, decay,f1,jn,pop));
+            DA.SetData(0, new TuningData(Model, iter, seed, lr, alpha, momentum, decay,adjustment,jacobean,pop));
         }
 
     }

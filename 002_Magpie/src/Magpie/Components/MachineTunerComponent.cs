@@ -28,7 +28,7 @@ namespace Magpie.Components
             {TuningType.Evolutionary,new [] { "Seed","Population","Momentum"}  },
         };
 
-        private int InitiveParamCounts = 2;
+        private int FixedParamCount = 2;
 
         public MachineTunerComponent()
           : base("Kernel Tuner", "Tuner",
@@ -60,10 +60,10 @@ namespace Magpie.Components
 
 
             if (Model.ALPHA) itemnames.Insert(0, "Alpha");
-            Params.Input.Skip(InitiveParamCounts).Where(i => !itemnames.Contains(i.Name)).ToList().ForEach(
+            Params.Input.Skip(FixedParamCount).Where(i => !itemnames.Contains(i.Name)).ToList().ForEach(
                 i => Params.UnregisterInputParameter(i, true));
 
-            var names = Params.Input.Skip(InitiveParamCounts).Select(i => i.Name).ToArray();
+            var names = Params.Input.Skip(FixedParamCount).Select(i => i.Name).ToArray();
             itemnames.Except(names).Select(i => paramsData.CreateParam(i)).ToList().ForEach(i => Params.RegisterInputParam(paramFactory(i)));
 
 
@@ -86,7 +86,7 @@ namespace Magpie.Components
                 GH_ParamAccess.item,0.1);
             pManager[1].Optional = true;
             pManager[0].Optional = true;
-            InitiveParamCounts = pManager.ParamCount;
+            FixedParamCount = pManager.ParamCount;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -111,7 +111,7 @@ namespace Magpie.Components
         {
             IGH_Param p;
 
-            switch (a.Timber)
+            switch (a.Type)
             {
                 case ParamType.NUM:
                     p = new Param_Number();

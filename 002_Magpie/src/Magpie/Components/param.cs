@@ -6,7 +6,7 @@ namespace Magpie.Components
     {
         public string Name;
         public string Desc;
-        public ParamType Timber;
+        public ParamType Type;
         public static paramsData CreateParam(string code)
         {
             paramsData n;
@@ -46,17 +46,17 @@ namespace Magpie.Components
         };
 
         public string NameValues = "";
-        public paramsData(ParamType timber, string name, string desc)
+        public paramsData(ParamType type, string name, string desc)
         {
             this.Name = name;
             this.Desc = desc;
-            this.Timber = timber;
+            this.Type = type;
         }
-        public paramsData(ParamType timber, string name)
+        public paramsData(ParamType type, string name)
         {
             this.Name = name;
             this.Desc = Describe[name];
-            this.Timber = timber;
+            this.Type = type;
         }
     }
     public class TuningMODEL

@@ -23,7 +23,7 @@ public static class Utilities
     /// Offsets mixed into GenerateHash, one per list element; only the first eleven elements can
     /// contribute.
     /// </summary>
-    private static readonly int[] komoInts = [
+    private static readonly int[] HashOffsets = [
         44782305, 2341, 527, 17614, 12786723, 23, 76, 7832, 726134,
         63481, 67
     ];
@@ -33,7 +33,7 @@ public static class Utilities
     /// makes Aggregate throw, and elements past the eleventh are dropped by Zip.
     /// </summary>
     public static int GenerateHash(IEnumerable<int> list)
-        => komoInts.Take(list.Count())
+        => HashOffsets.Take(list.Count())
             .Zip(list, (a, b) => a + b)
             .Aggregate((a, b) => a ^ b);
 
@@ -54,15 +54,15 @@ public static class Utilities
     public static Interval[] FitDomains(double[][] x)
     {
         var count = x[0].Length;
-        var splitByiter = Enumerable.Range(0, count)
+        var columns = Enumerable.Range(0, count)
             .Select(i => new List<double>()).ToArray();
 
         // Regroups the rows into columns so that each column's range is taken on its own.
         for (var i = 0; i < count; i++)
             foreach (var t in x)
-                splitByiter[i].Add(t[i]);
+                columns[i].Add(t[i]);
 
-        return splitByiter.Select(GetDomainOf).ToArray();
+        return columns.Select(GetDomainOf).ToArray();
     }
 
 

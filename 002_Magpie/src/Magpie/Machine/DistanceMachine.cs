@@ -15,9 +15,9 @@ namespace Magpie.Machine
         private Node2Tree _tree;
         private string _methodname = "";
 
-        public DistanceMachine(byte[] mahinedata, int col, double radius)
+        public DistanceMachine(byte[] machineData, int col, double radius)
         {
-            Kernel = Network.Load(mahinedata.ToStream()) as DistanceNetwork;
+            Kernel = Network.Load(machineData.ToStream()) as DistanceNetwork;
             Compute = x => Kernel.Compute(NormalizeIn(x));
             Cols = System.Math.Abs(col);
             var row = col < 0 ? 0 : Rows;
@@ -29,7 +29,6 @@ namespace Magpie.Machine
 
         private DistanceMachine(int tensorSize, int cols, int rows, TuningData t, int itemcount)
         {
-            var size = tensorSize;
             var isElastic = rows < 1;
             if (isElastic)
                 rows = 1;
@@ -37,7 +36,7 @@ namespace Magpie.Machine
             Cols = cols;
             Compute = x => Kernel.Compute(NormalizeIn(x));
             Accord.Math.Random.Generator.Seed = t.Seed;
-            Kernel = new DistanceNetwork(size, cols*rows);
+            Kernel = new DistanceNetwork(tensorSize, cols*rows);
             Kernel.Randomize();
             Teacher = isElastic
                 ? (IUnsupervisedLearning) new ElasticNetworkLearning(Kernel)
@@ -99,12 +98,12 @@ namespace Magpie.Machine
         public double[][] Weights => Neurons.Select(i => i.Weights).ToArray();
         private Node2Tree GetTree()
         {  
-            var pl2 = new Node2List();
+            var nodes = new Node2List();
             var index = 0;
             for (var r = 0; r < Rows; r++)
                 for (var c = 0; c < Cols; c++)
-                    pl2.Append(new Node2(c, r, index++));
-            return pl2.CreateTree(0.1, true, 20);
+                    nodes.Append(new Node2(c, r, index++));
+            return nodes.CreateTree(0.1, true, 20);
         }
 
         public double[] Evaluate(double x, double y, int N) => Evaluate(x, y, N, out _);

@@ -114,9 +114,9 @@ namespace Magpie.Machine
             var distances = proximity.DistanceList.ToArray();
             var maxdist = Math.Pow(distances.Last(), 2);
             distances = distances.Select(i => (maxdist - i * i) / maxdist).Take(N).ToArray();
-            var ww = WeightsInRange();
-            var idList = proximity.IndexList.Select(i => ww[i]).ToArray();
-            var dimension = idList[0].Length;
+            var weights = WeightsInRange();
+            var centers = proximity.IndexList.Select(i => weights[i]).ToArray();
+            var dimension = centers[0].Length;
             var sum = Matrix.Sum(distances);
             po = distances;
             var result = new double[dimension];
@@ -124,7 +124,7 @@ namespace Magpie.Machine
             {
                 for (int j = 0; j < N; j++)
                 {
-                    result[i] += idList[j][i] * distances[j];
+                    result[i] += centers[j][i] * distances[j];
                 }
                 result[i] /= sum;
             }

@@ -49,7 +49,7 @@ namespace Magpie.Components.Tools
 
 
         // How many inputs are already present in the inputs
-        int InitiveParamCounts = 2;
+        int FixedParamCount = 2;
 
         public TuningMODEL Model
         {
@@ -74,7 +74,7 @@ namespace Magpie.Components.Tools
             }
         }
         /// <summary>
-        /// Keeps the first InitiveParamCounts inputs and makes the rest match the names for the
+        /// Keeps the first FixedParamCount inputs and makes the rest match the names for the
         /// current type, plus "Alpha" first when ALPHA is set.
         /// </summary>
         void RedefineInputs()
@@ -84,9 +84,9 @@ namespace Magpie.Components.Tools
                 itemnames.Insert(0, "Alpha");
 
             // 1. remove redundant params
-            Params.Input.Skip(InitiveParamCounts).Where(i => !itemnames.Contains(i.Name)).ToList().ForEach(i => Params.UnregisterInputParameter(i, true));
+            Params.Input.Skip(FixedParamCount).Where(i => !itemnames.Contains(i.Name)).ToList().ForEach(i => Params.UnregisterInputParameter(i, true));
             // 2. add new Params
-            var oldnames = (Params.Input.Skip(InitiveParamCounts)).Select(i => i.Name).ToArray();
+            var oldnames = (Params.Input.Skip(FixedParamCount)).Select(i => i.Name).ToArray();
             // Only names not already present get a new parameter, so wires on inputs that stay are
             // kept.
             var newones = itemnames.Except(oldnames).Select(i => paramsData.CreateParam(i)).ToList();
@@ -113,7 +113,7 @@ namespace Magpie.Components.Tools
             pManager[0].Optional = true;
             // Records how many fixed inputs exist, so RedefineInputs never removes Iteration or
             // LearningRate.
-            InitiveParamCounts = pManager.ParamCount;
+            FixedParamCount = pManager.ParamCount;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -144,7 +144,7 @@ namespace Magpie.Components.Tools
         private IGH_Param paramFactory(paramsData a)
         {
             // Unknown kinds fall back to an integer input.
-            var newParam = (a.Timber) switch
+            var newParam = (a.Type) switch
             {
                 ParamType.NUM => new Param_Number() as IGH_Param,
                 ParamType.INT => new Param_Integer() as IGH_Param,
@@ -166,7 +166,7 @@ namespace Magpie.Components.Tools
         {
             // Starting values; each case below overrides Iteration and the other settings with its
             // own default when the input is empty.
-            int mainIndex = 500, seed = 12, population = 100;
+            int iteration = 500, seed = 12, population = 100;
             double learningRate = 1e-1, alpha = 0.5, momentum = 0, decay = 0, adjustment = 0;
             bool jacobean = false;
             DA.GetData("LearningRate", ref learningRate);
@@ -176,12 +176,12 @@ namespace Magpie.Components.Tools
             switch (Model.TYPE)
             {
                 case TuningType.Levenberg_Marquardt:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 20;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 20;
                     // Any Levenberg iteration count above 200 is clamped to 200.
-                    if (mainIndex > 200)
+                    if (iteration > 200)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Levenberg's iteration must be not above 200");
-                        mainIndex = 200;
+                        iteration = 200;
                     }
                     // α and β are passed through the momentum and decay slots of TuningData.
                     if (!DA.GetData("α", ref momentum)) momentum = 0;
@@ -194,41 +194,41 @@ namespace Magpie.Components.Tools
 
                     break;
                 case TuningType.Classifier:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 10;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 10;
                     DA.GetData("Seed", ref seed);
                     DA.GetData("BiPolarity", ref jacobean);
                     break;
                 case TuningType.SOM:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 2000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 2000;
                     // The SOM radius is passed through the momentum slot.
                     if (!DA.GetData("Radius", ref momentum)) momentum = 1;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Contrastive_Divergence:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 2000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 2000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.2;
                     if (!DA.GetData("Decay", ref decay)) decay = 1e-3;
                     break;
                 case TuningType.BackPropagation:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 1000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 1000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.1;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Evolutionary:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 1000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 1000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.3;
                     if (!DA.GetData("Population", ref population)) population = 100;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Delta_Rule:
                 case TuningType.Resilient_BackPropagation:
-                    if (!DA.GetData("Iteration", ref mainIndex)) mainIndex = 800;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 800;
                     DA.GetData("Seed", ref seed);
                     break;
             }
 
             // Types with no case, such as NAN, still emit data with the starting values.
-            DA.SetData(0, new TuningData(Model.TYPE, mainIndex, seed, learningRate, alpha, momentum, decay, adjustment, jacobean, population));
+            DA.SetData(0, new TuningData(Model.TYPE, iteration, seed, learningRate, alpha, momentum, decay, adjustment, jacobean, population));
 
         }
         /// <summary>
