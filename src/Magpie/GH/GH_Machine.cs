@@ -29,9 +29,9 @@ public class GH_Machine : GH_Goo<IMachine>
 
     public override bool CastFrom(object source)
     {
-        if (source is IMachine Q)
+        if (source is IMachine machine)
         {
-            Value = Q;
+            Value = machine;
             return true;
         }
 
@@ -57,7 +57,7 @@ public class GH_Machine : GH_Goo<IMachine>
     {
         // These keys are read for every model, so Write always writes them, zeros included.
         var Model = (MODEL)reader.GetInt32("model");
-        var Val = reader.GetByteArray("matrix");
+        var matrix = reader.GetByteArray("matrix");
         var tuningA = reader.GetInt32("A");
         var tuningR = reader.GetDouble("R");
         if (Kernel.Utilities.IsNeural(Model))
@@ -81,7 +81,7 @@ public class GH_Machine : GH_Goo<IMachine>
                             L[i] = reader.GetString("label", i);
                     }
 
-                    var net = Create(Model, Val, I, O, L, tuningA, tuningR);
+                    var net = Create(Model, matrix, I, O, L, tuningA, tuningR);
                     var iter = 0;
                     var loss = 0.0;
                     // Iteration, loss and activation are optional, so files without them still
@@ -98,7 +98,7 @@ public class GH_Machine : GH_Goo<IMachine>
             }
         }
         else
-            Value = Create(Model, Val);
+            Value = Create(Model, matrix);
 
         return base.Read(reader);
     }
@@ -130,17 +130,17 @@ public class GH_Machine : GH_Goo<IMachine>
                 }
                 case Classifier:
                 {
-                    var M2 = Value as ClassifierMachine;
-                    tuningA = M2.TableOfLables.Length;
+                    var classifier = Value as ClassifierMachine;
+                    tuningA = classifier.TableOfLables.Length;
                     for (var i = 0; i < tuningA; i++)
-                        writer.SetString("label", i, M2.TableOfLables[i]);
+                        writer.SetString("label", i, classifier.TableOfLables[i]);
                     break;
                 }
                 case Kohonen:
                 {
-                    var k = Value as Machine.DistanceMachine;
-                    tuningA = k.IsElastic ? -k.Cols : k.Cols;
-                    tuningR = k.CalculativeRadius;
+                    var kohonen = Value as Machine.DistanceMachine;
+                    tuningA = kohonen.IsElastic ? -kohonen.Cols : kohonen.Cols;
+                    tuningR = kohonen.CalculativeRadius;
                     break;
                 }
             }

@@ -30,14 +30,14 @@ namespace Magpie.Components.Machines
         public override void AppendAdditionalMenuItems(ToolStripDropDown menu)
         {
             base.AppendAdditionalMenuItems(menu);
-            var dmp = GetValue("standard", false);
+            var standard = GetValue("standard", false);
 
-            Menu_AppendItem(menu, "Center Method", itemClick, true, !dmp).ToolTipText =
+            Menu_AppendItem(menu, "Center Method", itemClick, true, !standard).ToolTipText =
                 "It will be run on the mean - centered data\n " +
                 "In Principal Component Analysis this means the method will operate on " +
                 "the Covariance matrix of the given data.";
 
-            Menu_AppendItem(menu, "Standardize Method", itemClick, true, dmp).ToolTipText =
+            Menu_AppendItem(menu, "Standardize Method", itemClick, true, standard).ToolTipText =
                 "It will be run on the mean - centered and standardized data. " +
                 "In Principal Component Analysis this means the method will operate on the Correlation matrix of the given data." +
                 "One should always choose to standardize when dealing with different units of variables.";
