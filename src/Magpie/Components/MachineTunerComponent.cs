@@ -138,7 +138,7 @@ namespace Magpie.Components
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            int num = 500, seed = 12, population = 100;
+            int iteration = 500, seed = 12, population = 100;
             double lr = 0.1, alpha = 0.5, momentum= 0,  decay = 0, adjustment=0;
             bool jacob = false;
             DA.GetData("LearningRate", ref lr);
@@ -149,11 +149,11 @@ namespace Magpie.Components
             switch (Model.TYPE)
             {
                 case TuningType.Levenberg_Marquardt:
-                    if (!DA.GetData("Iteration", ref num)) num = 20;
-                    if (num > 200)
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 20;
+                    if (iteration > 200)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Levenberg's iteration must be not above 200");
-                        num = 200;
+                        iteration = 200;
                     }
                     if (!DA.GetData("α", ref momentum)) momentum = 0;
                     if (!DA.GetData("β", ref decay)) decay = 1;
@@ -162,40 +162,40 @@ namespace Magpie.Components
                   DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Classifier:
-                    if (!DA.GetData("Iteration", ref num)) num = 10;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 10;
                     DA.GetData("Seed", ref seed);
                     DA.GetData("BiPolarity", ref jacob);
                     break;
                 case TuningType.SOM:
-                    if (!DA.GetData("Iteration", ref num)) num = 2000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 2000;
                     if (!DA.GetData("Radius", ref momentum)) momentum = 1;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Contrastive_Divergence:
-                    if (!DA.GetData("Iteration", ref num)) num = 2000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 2000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.2;
                     if (!DA.GetData("Decay", ref decay)) decay = 0.001;
                     break;
                 case TuningType.BackPropagation:
-                    if (!DA.GetData("Iteration", ref num)) num = 1000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 1000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.1;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Evolutionary:
-                    if (!DA.GetData("Iteration", ref num)) num = 1000;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 1000;
                     if (!DA.GetData("Momentum", ref momentum)) momentum = 0.3;
                     if (!DA.GetData("Population", ref population)) population = 100;
                     DA.GetData("Seed", ref seed);
                     break;
                 case TuningType.Delta_Rule:
                 case TuningType.Resilient_BackPropagation:
-                    if (!DA.GetData("Iteration", ref num)) num = 800;
+                    if (!DA.GetData("Iteration", ref iteration)) iteration = 800;
                     DA.GetData("Seed", ref seed);
                     break;
                 default:
                     break;
             }
-            DA.SetData(0, new TuningData(Model.TYPE, num, seed, lr, alpha, momentum, decay, adjustment, jacob, population));
+            DA.SetData(0, new TuningData(Model.TYPE, iteration, seed, lr, alpha, momentum, decay, adjustment, jacob, population));
         }
 
         private TuningMODEL GetModel()
